@@ -1,0 +1,5 @@
+namespace QuateVel.Data;
+
+public sealed record BiologicalAgentProductLookupRow(
+    long Id,
+    string DisplayName);

@@ -1,0 +1,6 @@
+namespace QuateVel.Data;
+
+public sealed record BiologicalAgentUsageSyncResult(
+    string LotStatus,
+    double RemainingAmount,
+    bool IsZeroStock);

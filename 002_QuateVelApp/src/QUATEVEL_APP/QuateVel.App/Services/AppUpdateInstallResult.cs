@@ -1,0 +1,6 @@
+namespace QuateVel.App.Services;
+
+public sealed record AppUpdateInstallResult(
+    bool Success,
+    string Message,
+    string? InstallerPath);

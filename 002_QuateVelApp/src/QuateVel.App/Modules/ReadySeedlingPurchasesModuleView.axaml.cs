@@ -1,0 +1,423 @@
+using QuateVel.App.Services;
+using QuateVel.Core.Reporting;
+using QuateVel.Data;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace QuateVel.App.Modules;
+
+public partial class ReadySeedlingPurchasesModuleView : UserControl
+{
+    private readonly ReadySeedlingPurchasesRepository _repo = new();
+    private readonly SuppliersRepository _suppliersRepository = new();
+    private readonly ProductionBatchesRepository _batchesRepository = new();
+    private readonly StatisticsComparisonService _comparisonService = new();
+    private long? _editingId;
+    private IReadOnlyList<SupplierOption> _supplierOptions = Array.Empty<SupplierOption>();
+    private IReadOnlyList<BatchOption> _batchOptions = Array.Empty<BatchOption>();
+
+    public ReadySeedlingPurchasesModuleView()
+    {
+        InitializeComponent();
+        UnitBox.Text = "Adet";
+        DateBox.Text = DisplayFormatter.InputDate(DateTime.Today);
+        AttachedToVisualTree += async (_, _) => await LoadAsync();
+    }
+
+    private async System.Threading.Tasks.Task LoadAsync()
+    {
+        await LoadSuppliersAsync();
+        await LoadBatchesAsync();
+        await ReloadAsync();
+    }
+
+    private async System.Threading.Tasks.Task LoadSuppliersAsync()
+    {
+        var suppliers = await _suppliersRepository.GetLookupAsync(SupplierSearchBox.Text, true, FavoriteSuppliersOnlyBox.IsChecked == true);
+        _supplierOptions = suppliers.Select(x => new SupplierOption(x.Id, x.Ad + " (" + x.Tur + ")")).ToList();
+        var selectedId = (SupplierBox.SelectedItem as SupplierOption)?.Id;
+        SupplierBox.ItemsSource = _supplierOptions;
+        SupplierBox.SelectedItem = _supplierOptions.FirstOrDefault(x => x.Id == selectedId);
+        if (SupplierBox.SelectedItem is null)
+        {
+            SupplierBox.SelectedIndex = _supplierOptions.Count > 0 ? 0 : -1;
+        }
+    }
+
+    private async System.Threading.Tasks.Task LoadBatchesAsync()
+    {
+        var batches = await _batchesRepository.GetLookupAsync();
+        _batchOptions = batches.Select(x => new BatchOption(x.Id, BuildBatchDisplayName(x))).ToList();
+        var selectedId = (BatchBox.SelectedItem as BatchOption)?.Id;
+        BatchBox.ItemsSource = _batchOptions;
+        BatchBox.SelectedItem = _batchOptions.FirstOrDefault(x => x.Id == selectedId);
+        if (BatchBox.SelectedItem is null)
+        {
+            BatchBox.SelectedIndex = _batchOptions.Count > 0 ? 0 : -1;
+        }
+    }
+
+    private async System.Threading.Tasks.Task ReloadAsync()
+    {
+        var rows = await _repo.GetAllAsync();
+        PurchasesListBox.ItemsSource = rows.ToList();
+        PurchaseCountText.Text = rows.Count == 0
+            ? "Kayıt yok."
+            : $"{rows.Count} kayıt listeleniyor.";
+        RefreshComparison(rows);
+    }
+
+    private async void SavePurchase_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            if (SupplierBox.SelectedItem is not SupplierOption supplier)
+            {
+                await ShowMessageAsync("Önce en az bir tedarikçi kaydı oluştur.");
+                return;
+            }
+
+            if (BatchBox.SelectedItem is not BatchOption batch)
+            {
+                await ShowMessageAsync("Önce üretim partisi oluşturun.");
+                return;
+            }
+
+            if (!double.TryParse(NormalizeNumber(QuantityBox.Text), System.Globalization.NumberStyles.Any,
+                    System.Globalization.CultureInfo.InvariantCulture, out var quantity))
+            {
+                await ShowMessageAsync("Geçerli bir miktar gir.");
+                return;
+            }
+
+            var unit = UnitBox.Text?.Trim();
+            if (string.IsNullOrWhiteSpace(unit))
+            {
+                await ShowMessageAsync("Birim boş olamaz.");
+                return;
+            }
+
+            var date = DateBox.Text?.Trim();
+            if (string.IsNullOrWhiteSpace(date))
+            {
+                await ShowMessageAsync("Tarih boş olamaz.");
+                return;
+            }
+
+            double? amount = null;
+            var amountText = AmountBox.Text?.Trim();
+            if (!string.IsNullOrWhiteSpace(amountText))
+            {
+                if (!double.TryParse(NormalizeNumber(amountText), System.Globalization.NumberStyles.Any,
+                        System.Globalization.CultureInfo.InvariantCulture, out var parsedAmount))
+                {
+                    await ShowMessageAsync("Geçerli bir ödenen tutar gir.");
+                    return;
+                }
+
+                amount = parsedAmount;
+            }
+
+            var invoice = InvoiceBox.Text?.Trim();
+            var notes = PurchaseNotesBox.Text?.Trim();
+
+            if (_editingId is null)
+            {
+                if (!await AppLicenseService.EnsureFeatureAsync(this, LicenseFeature.KayitOlusturma))
+                {
+                    return;
+                }
+
+                await _repo.InsertAsync(supplier.Id, batch.Id, quantity, unit, amount, invoice, date, notes);
+            }
+            else
+            {
+                await _repo.UpdateAsync(_editingId.Value, supplier.Id, batch.Id, quantity, unit, amount, invoice, date, notes);
+            }
+
+            ResetForm();
+            await LoadAsync();
+            await ShowMessageAsync("Kayıt başarılı.");
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
+    }
+
+    private void PurchasesListBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (PurchasesListBox.SelectedItem is not ReadySeedlingPurchaseRow row)
+        {
+            return;
+        }
+
+        _editingId = row.Id;
+        QuantityBox.Text = DisplayFormatter.InputNumber(row.Miktar, 2);
+        UnitBox.Text = row.Birim;
+        AmountBox.Text = DisplayFormatter.InputNumber(row.OdenenTutar, 2);
+        InvoiceBox.Text = row.FaturaNo ?? string.Empty;
+        DateBox.Text = DisplayFormatter.InputDate(row.Tarih);
+        PurchaseNotesBox.Text = row.Notlar ?? string.Empty;
+        EditModeText.Text = $"Düzenleme modu: #{row.Id}";
+
+        SupplierBox.SelectedItem = _supplierOptions.FirstOrDefault(x => x.Id == row.TedarikciId);
+        BatchBox.SelectedItem = _batchOptions.FirstOrDefault(x => x.Id == row.PartiId);
+    }
+
+    private void NewPurchase_Click(object? sender, RoutedEventArgs e)
+    {
+        ResetForm();
+    }
+
+    private async void DeletePurchase_Click(object? sender, RoutedEventArgs e)
+    {
+        if (PurchasesListBox.SelectedItem is not ReadySeedlingPurchaseRow row)
+        {
+            await ShowMessageAsync("Silmek için listeden bir kayıt seç.");
+            return;
+        }
+
+        await _repo.DeleteAsync(row.Id);
+        ResetForm();
+        await ReloadAsync();
+    }
+
+    private void ResetForm()
+    {
+        _editingId = null;
+        PurchasesListBox.SelectedItem = null;
+        SupplierBox.SelectedIndex = _supplierOptions.Count > 0 ? 0 : -1;
+        BatchBox.SelectedIndex = _batchOptions.Count > 0 ? 0 : -1;
+        QuantityBox.Text = string.Empty;
+        UnitBox.Text = "Adet";
+        AmountBox.Text = string.Empty;
+        InvoiceBox.Text = string.Empty;
+        DateBox.Text = DisplayFormatter.InputDate(DateTime.Today);
+        PurchaseNotesBox.Text = string.Empty;
+        EditModeText.Text = string.Empty;
+    }
+
+    private async void SupplierSearchBox_TextChanged(object? sender, TextChangedEventArgs e)
+    {
+        await LoadSuppliersAsync();
+    }
+
+    private async void FavoriteSuppliersOnlyBox_Changed(object? sender, RoutedEventArgs e)
+    {
+        await LoadSuppliersAsync();
+    }
+
+    private void ComparisonPanel_PeriodChanged(object? sender, QuateVel.Core.Reporting.ComparisonPeriodType e)
+    {
+        var rows = PurchasesListBox.ItemsSource?.Cast<ReadySeedlingPurchaseRow>().ToList() ?? new List<ReadySeedlingPurchaseRow>();
+        RefreshComparison(rows);
+    }
+
+    private async void ExportExcel_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var rows = PurchasesListBox.ItemsSource?.Cast<ReadySeedlingPurchaseRow>().ToList() ?? new List<ReadySeedlingPurchaseRow>();
+            var success = await ExcelExportService.ExportAsync(
+                this,
+                $"hazir-fide-alimlari-{DateTime.Now:yyyyMMdd-HHmmss}.xlsx",
+                "Hazır Fide Alımları",
+                rows,
+                new[]
+                {
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Id", x => x.Id, ExcelValueKind.Number),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Tedarikçi", x => x.TedarikciAd, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Parti", x => x.PartiEtiketi, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Miktar", x => x.Miktar, ExcelValueKind.Number),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Birim", x => x.Birim, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Ödenen Tutar", x => x.OdenenTutar, ExcelValueKind.Currency),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Fatura No", x => x.FaturaNo, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Tarih", x => x.Tarih, ExcelValueKind.Date),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Notlar", x => x.Notlar, ExcelValueKind.Text)
+                },
+                BuildReportAnalysis(rows));
+
+            if (success)
+            {
+                await ShowMessageAsync("Excel raporu başarıyla oluşturuldu.");
+            }
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Excel'e aktarma başarısız: " + ex.Message);
+        }
+    }
+
+    private async void ExportPdf_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var rows = PurchasesListBox.ItemsSource?.Cast<ReadySeedlingPurchaseRow>().ToList() ?? new List<ReadySeedlingPurchaseRow>();
+            var success = await PdfExportService.ExportAsync(
+                this,
+                $"hazir-fide-alimlari-{DateTime.Now:yyyyMMdd-HHmmss}.pdf",
+                "Hazır Fide Alımları Raporu",
+                "Hazır Fide Alımları",
+                rows,
+                new[]
+                {
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Id", x => x.Id, ExcelValueKind.Number),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Tedarikçi", x => x.TedarikciAd, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Parti", x => x.PartiEtiketi, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Miktar", x => x.Miktar, ExcelValueKind.Number),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Birim", x => x.Birim, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Ödenen Tutar", x => x.OdenenTutar, ExcelValueKind.Currency),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Fatura No", x => x.FaturaNo, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Tarih", x => x.Tarih, ExcelValueKind.Date),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Notlar", x => x.Notlar, ExcelValueKind.Text)
+                },
+                BuildReportAnalysis(rows));
+
+            if (success)
+            {
+                await ShowMessageAsync("PDF raporu başarıyla oluşturuldu.");
+            }
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("PDF'e aktarma başarısız: " + ex.Message);
+        }
+    }
+
+    private async void PrintReport_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var rows = PurchasesListBox.ItemsSource?.Cast<ReadySeedlingPurchaseRow>().ToList() ?? new List<ReadySeedlingPurchaseRow>();
+            var success = await PdfExportService.PrintAsync(
+                this,
+                $"hazir-fide-alimlari-{DateTime.Now:yyyyMMdd-HHmmss}.pdf",
+                "Hazır Fide Alımları Raporu",
+                "Hazır Fide Alımları",
+                rows,
+                new[]
+                {
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Id", x => x.Id, ExcelValueKind.Number),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Tedarikçi", x => x.TedarikciAd, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Parti", x => x.PartiEtiketi, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Miktar", x => x.Miktar, ExcelValueKind.Number),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Birim", x => x.Birim, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Ödenen Tutar", x => x.OdenenTutar, ExcelValueKind.Currency),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Fatura No", x => x.FaturaNo, ExcelValueKind.Text),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Tarih", x => x.Tarih, ExcelValueKind.Date),
+                    new ExcelExportColumn<ReadySeedlingPurchaseRow>("Notlar", x => x.Notlar, ExcelValueKind.Text)
+                },
+                BuildReportAnalysis(rows));
+
+            if (success)
+            {
+                await ShowMessageAsync("Yazdırma için geçici PDF açıldı. Yazıcıyı açılan PDF görüntüleyicisinden seçebilirsin.");
+            }
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Yazdırma başarısız: " + ex.Message);
+        }
+    }
+
+    private System.Threading.Tasks.Task ShowMessageAsync(string message)
+    {
+        var window = TopLevel.GetTopLevel(this) as Window;
+        if (window is not null)
+        {
+            return DialogService.ShowMessageAsync(window, "Bilgi", message);
+        }
+
+        return DialogService.ShowMessageAsync("Bilgi", message);
+    }
+
+    private static string NormalizeNumber(string? value) => (value ?? string.Empty).Trim().Replace(',', '.');
+
+    private void RefreshComparison(IReadOnlyList<ReadySeedlingPurchaseRow> rows)
+    {
+        var records = _comparisonService.CreateRecords(
+            rows,
+            x => ParseDate(x.Tarih),
+            x => x.Miktar,
+            x => x.TedarikciAd,
+            x => $"Alım #{x.Id}");
+
+        if (records.Count == 0)
+        {
+            ComparisonPanel.SetEmpty("Karşılaştırma için tarihli hazır fide alımı bulunamadı.");
+            return;
+        }
+
+        var comparison = _comparisonService.Compare(records, ComparisonPanel.SelectedPeriod);
+        ComparisonPanel.SetComparison(
+            comparison,
+            "Toplam Miktar",
+            "Ortalama Miktar",
+            "En çok işlem yapılan tedarikçi",
+            "En büyük alım",
+            "En düşük alım");
+    }
+
+    private ReportAnalysisSection? BuildReportAnalysis(IReadOnlyList<ReadySeedlingPurchaseRow> rows)
+    {
+        var records = _comparisonService.CreateRecords(
+            rows,
+            x => ParseDate(x.Tarih),
+            x => x.Miktar,
+            x => x.TedarikciAd,
+            x => $"Alım #{x.Id}");
+
+        if (records.Count == 0)
+        {
+            return null;
+        }
+
+        return new ReportAnalysisSection(
+            "Rapor Özeti",
+            "Toplam Hazır Fide Alımı",
+            "Ortalama Alım",
+            "En çok alım yapılan tedarikçi",
+            "En büyük işlem",
+            _comparisonService.Compare(records, ComparisonPanel.SelectedPeriod),
+            ReportAnalysisValueKind.Number,
+            "adet",
+            "Dönem Karşılaştırması");
+    }
+
+    private sealed record SupplierOption(long Id, string DisplayName)
+    {
+        public override string ToString() => DisplayName;
+    }
+
+    private sealed record BatchOption(long Id, string DisplayName)
+    {
+        public override string ToString() => DisplayName;
+    }
+
+    private static string BuildBatchDisplayName(ProductionBatchLookupRow row)
+    {
+        var area = string.IsNullOrWhiteSpace(row.AlanAd) ? "Alan yok" : row.AlanAd;
+        return $"{row.PartiNo} | {row.UrunAdi} | {area}";
+    }
+
+    private static DateTime? ParseDate(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            return null;
+        }
+
+        if (DateTime.TryParse(text, System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), System.Globalization.DateTimeStyles.None, out var parsed))
+        {
+            return parsed;
+        }
+
+        return DateTime.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out parsed)
+            ? parsed
+            : null;
+    }
+}

@@ -1,0 +1,14 @@
+using QuateVel.Core.Models;
+using QuateVel.Data.Repositories;
+using ClosedXML.Excel;
+
+namespace QuateVel.App.Services;
+
+internal enum ExcelValueKind
+{
+    Text,
+    Number,
+    Currency,
+    Date,
+    DateTime
+}

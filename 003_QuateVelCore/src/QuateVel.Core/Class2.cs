@@ -1,0 +1,5 @@
+namespace QuateVel.Core;
+
+public class Class1
+{
+}

@@ -1,0 +1,9 @@
+namespace QuateVel.Core.Security;
+
+public enum UserRole
+{
+    Yonetici,
+    Muhendis,
+    DepoSevkiyat,
+    Muhasebe
+}
