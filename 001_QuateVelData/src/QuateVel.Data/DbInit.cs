@@ -941,14 +941,13 @@ public static class DbInit
             return;
         }
 
-        using var transaction = con.BeginTransaction();
-
         using (var disableForeignKeys = con.CreateCommand())
         {
-            disableForeignKeys.Transaction = transaction;
-            disableForeignKeys.CommandText = "PRAGMA foreign_keys = OFF;";
+            disableForeignKeys.CommandText = "PRAGMA foreign_keys = OFF; PRAGMA legacy_alter_table = ON;";
             disableForeignKeys.ExecuteNonQuery();
         }
+
+        using var transaction = con.BeginTransaction();
 
         using (var rename = con.CreateCommand())
         {
@@ -1051,14 +1050,13 @@ public static class DbInit
             drop.ExecuteNonQuery();
         }
 
+        transaction.Commit();
+
         using (var enableForeignKeys = con.CreateCommand())
         {
-            enableForeignKeys.Transaction = transaction;
-            enableForeignKeys.CommandText = "PRAGMA foreign_keys = ON;";
+            enableForeignKeys.CommandText = "PRAGMA legacy_alter_table = OFF; PRAGMA foreign_keys = ON;";
             enableForeignKeys.ExecuteNonQuery();
         }
-
-        transaction.Commit();
     }
 
     private static bool TableExists(SqliteConnection con, string tableName)

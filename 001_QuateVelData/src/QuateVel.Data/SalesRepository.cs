@@ -312,6 +312,6 @@ WHERE Id = @Id;",
 
     public static bool RequiresStockOutput(string salesStatus)
     {
-        return salesStatus == "SevkEdildi" || salesStatus == "Tamamlandi";
+        return salesStatus == "Sevk Edildi" || salesStatus == "Tamamlandı";
     }
 }

@@ -1,4 +1,3 @@
-using QuateVel.Core.Models;
 using Dapper;
 using Microsoft.Data.Sqlite;
 

@@ -26,7 +26,7 @@ public sealed class UsersRepository
             @"SELECT COUNT(*)
 FROM Kullanicilar
 WHERE AktifMi = 1 AND Rol = @Rol;",
-            new { Rol = UserRole.Administrator.ToString() });
+            new { Rol = UserRole.Yonetici.ToString() });
     }
 
     public Task<long> GetActiveAdminCountAsync() => GetActiveAdministratorCountAsync();
@@ -74,7 +74,7 @@ WHERE AktifMi = 1
   AND Rol = @Rol
 ORDER BY Id ASC
 LIMIT 1;",
-            new { Rol = UserRole.Administrator.ToString() });
+            new { Rol = UserRole.Yonetici.ToString() });
     }
 
     public async Task<IReadOnlyList<UserRow>> GetAllAsync(string? search = null)

@@ -22,8 +22,8 @@ public sealed class UserRow
     public string? GuncellemeTarihi { get; init; }
 
     /// <summary>
-    /// Gecersiz/eski UPPER metin veya bos deger icin <see cref="UserRole.Operator"/> (yalnizca okunan satir; DB UPDATE yok).
+    /// Gecersiz/eski UPPER metin veya bos deger icin <see cref="UserRole.Muhasebe"/> (yalnizca okunan satir; DB UPDATE yok).
     /// </summary>
     public UserRole GetRoleOrDefault() =>
-        UserRoleExtensions.TryParseStored(Rol, out var role) ? role : UserRole.Operator;
+        UserRoleExtensions.TryParseStored(Rol, out var role) ? role : UserRole.Muhasebe;
 }

@@ -10,6 +10,7 @@ public sealed class LicenseNetworkCoordinator
 {
     private const int DiscoveryPort = 45147;
     private const int ControlPort = 45148;
+    private static readonly IPAddress DiscoveryAddress = IPAddress.TryParse(Environment.GetEnvironmentVariable("QUATEVEL_LAN_DISCOVERY_ADDRESS"), out var address) ? address : IPAddress.Broadcast;
     private static readonly TimeSpan DeviceGracePeriod = TimeSpan.FromHours(12);
     private static readonly TimeSpan DiscoveryTimeout = TimeSpan.FromMilliseconds(550);
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromMilliseconds(900);
@@ -465,7 +466,7 @@ public sealed class LicenseNetworkCoordinator
                 NetworkFingerprint = profile.NetworkFingerprint
             }, LicenseJson.Options);
 
-            await client.SendAsync(request, request.Length, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort));
+            await client.SendAsync(request, request.Length, new IPEndPoint(DiscoveryAddress, DiscoveryPort));
 
             using var cts = new CancellationTokenSource(DiscoveryTimeout);
             var result = await client.ReceiveAsync(cts.Token);

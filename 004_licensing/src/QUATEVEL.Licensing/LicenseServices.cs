@@ -93,6 +93,46 @@ namespace QuateVel.Licensing
         }
     }
 
+    internal static class NetworkFingerprintService
+    {
+        public static LanProfile GetCurrentProfile()
+        {
+            try
+            {
+                foreach (var network in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (network.OperationalStatus != OperationalStatus.Up || network.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                    {
+                        continue;
+                    }
+
+                    var address = network.GetIPProperties().UnicastAddresses
+                        .FirstOrDefault(x => x.Address.AddressFamily == AddressFamily.InterNetwork);
+                    if (address is null)
+                    {
+                        continue;
+                    }
+
+                    var ip = address.Address.GetAddressBytes();
+                    var mask = address.IPv4Mask.GetAddressBytes();
+                    var networkAddress = string.Join(".", ip.Select((b, i) => b & mask[i]));
+                    return new LanProfile
+                    {
+                        IsAvailable = true,
+                        IpAddress = address.Address.ToString(),
+                        ComputerName = Environment.MachineName,
+                        NetworkFingerprint = MachineIdentityService.ComputeSha256($"{networkAddress}/{address.PrefixLength}")[..16]
+                    };
+                }
+            }
+            catch
+            {
+            }
+
+            return new LanProfile { ComputerName = Environment.MachineName };
+        }
+    }
+
     public sealed class LicenseNetworkOverview
     {
         public bool IsEnabled { get; init; }

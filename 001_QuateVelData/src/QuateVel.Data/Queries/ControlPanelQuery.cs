@@ -36,7 +36,7 @@ namespace QuateVel.Data
         public string PlanNo { get; init; } = string.Empty;
         public string TaskTypeLabel { get; init; } = string.Empty;
         public string CropLabel { get; init; } = string.Empty;
-        public string DueDateText { get; init; } = string.Empty;
+        public string? DueDateText { get; init; }
         public int DaysRemaining { get; init; }
     }
 
@@ -84,5 +84,41 @@ namespace QuateVel.Data
         public double PreviousMonthTotal { get; init; }
         public double CurrentYearTotal { get; init; }
         public double PreviousYearSamePeriodTotal { get; init; }
+    }
+
+    public sealed class ControlPanelStockWarningRow
+    {
+        public long StockLotId { get; init; }
+        public string ItemName { get; init; } = string.Empty;
+        public string? LotNo { get; init; }
+        public string? DepotName { get; init; }
+        public double Quantity { get; init; }
+        public string Unit { get; init; } = string.Empty;
+    }
+
+    public sealed class ControlPanelSaleRow
+    {
+        public long Id { get; init; }
+        public string SaleNo { get; init; } = string.Empty;
+        public string CustomerName { get; init; } = string.Empty;
+        public string DateText { get; init; } = string.Empty;
+        public string? ShipmentDateText { get; init; }
+        public double TotalAmount { get; init; }
+        public string Currency { get; init; } = string.Empty;
+        public string Status { get; init; } = string.Empty;
+    }
+
+    public sealed class ControlPanelWarningRow
+    {
+        public string Title { get; init; } = string.Empty;
+        public string Subtitle { get; init; } = string.Empty;
+        public string? DueDateText { get; init; }
+    }
+
+    public sealed class ControlPanelSalesByCustomerRow
+    {
+        public string CustomerName { get; init; } = string.Empty;
+        public double TotalAmount { get; init; }
+        public string Currency { get; init; } = string.Empty;
     }
 }

@@ -1,4 +1,3 @@
-using QuateVel.Data.Db;
 using Dapper;
 using Microsoft.Data.Sqlite;
 

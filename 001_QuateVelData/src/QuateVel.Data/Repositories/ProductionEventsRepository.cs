@@ -222,12 +222,12 @@ WHERE AktifMi = 1
         return await con.ExecuteScalarAsync<long>(@"INSERT INTO UretimOlaylari
 (
     PartiId, OlayTuru, Tarih, Saat, Aciklama, SorumluKisi, AlanId, Durum, Oncelik,
-    Miktar, Birim, Maliyet, ParaBirimi, KonumAciklamasi, KayitTarihi, GuncellemeTarihi, OluşturmaTarihi, AktifMi
+    Miktar, Birim, Maliyet, ParaBirimi, KonumAciklamasi, KayitTarihi, GuncellemeTarihi, OlusturmaTarihi, AktifMi
 )
 VALUES
 (
     @PartiId, @OlayTuru, @Tarih, @Saat, @Aciklama, @SorumluKisi, @AlanId, @Durum, @Oncelik,
-    @Miktar, @Birim, @Maliyet, @ParaBirimi, @KonumAciklamasi, @KayitTarihi, @GuncellemeTarihi, @OluşturmaTarihi, 1
+    @Miktar, @Birim, @Maliyet, @ParaBirimi, @KonumAciklamasi, @KayitTarihi, @GuncellemeTarihi, @OlusturmaTarihi, 1
 );
 SELECT last_insert_rowid();",
             BuildParameters(null, partiId, olayTuru, tarih, saat, aciklama, sorumluKisi, alanId, durum, oncelik, miktar, birim, maliyet, paraBirimi, konumAciklamasi),
@@ -292,7 +292,7 @@ SET PartiId = @PartiId,
     Maliyet = @Maliyet,
     ParaBirimi = @ParaBirimi,
     KonumAciklamasi = @KonumAciklamasi,
-    OluşturmaTarihi = COALESCE(OluşturmaTarihi, @OluşturmaTarihi),
+    OlusturmaTarihi = COALESCE(OlusturmaTarihi, @OlusturmaTarihi),
     GuncellemeTarihi = @GuncellemeTarihi
 WHERE Id = @Id;",
             BuildParameters(id, partiId, olayTuru, tarih, saat, aciklama, sorumluKisi, alanId, durum, oncelik, miktar, birim, maliyet, paraBirimi, konumAciklamasi),
@@ -410,7 +410,7 @@ VALUES (@OlayId, @Anahtar, @Deger, @Birim, @SiraNo);",
             ParaBirimi = paraBirimi,
             KonumAciklamasi = konumAciklamasi,
             GuncellemeTarihi = now,
-            OluşturmaTarihi = now,
+            OlusturmaTarihi = now,
             KayitTarihi = now
         };
     }

@@ -1,0 +1,9 @@
+namespace QuateVel.Core.Enums;
+
+public enum BiologicalAgentStatus
+{
+    Active,
+    LowStock,
+    Check,
+    Passive
+}

@@ -1,0 +1,11 @@
+namespace QuateVel.Licensing;
+
+public enum LicenseMode
+{
+    Blocked,
+    IntegrityWarning,
+    Invalid,
+    Expired,
+    Demo,
+    Licensed
+}

@@ -1,0 +1,24 @@
+using Avalonia;
+using Avalonia.Headless;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(QuateVel.Tests.TestSetup))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuateVel.Tests;
+
+public static class TestSetup
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<QuateVel.App.App>()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Points LocalApplicationData at a new empty folder and creates the schema there.</summary>
+    public static string FreshDataFolder(bool initialize = true)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "quatevel-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        if (initialize) QuateVel.Data.DbInit.Initialize();
+        return dir;
+    }
+}
