@@ -9,6 +9,9 @@ namespace QuateVel.Tests;
 
 public static class TestSetup
 {
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PointLanDiscoveryAtThisMachine() => Environment.SetEnvironmentVariable("QUATEVEL_LAN_DISCOVERY_ADDRESS", "127.0.0.1");
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<QuateVel.App.App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
