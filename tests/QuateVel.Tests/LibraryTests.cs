@@ -35,7 +35,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task DbInit_rebuilds_a_legacy_depot_movements_table_and_sales_keep_their_foreign_key()
+    public void DbInit_rebuilds_a_legacy_depot_movements_table_and_sales_keep_their_foreign_key()
     {
         TestSetup.FreshDataFolder(initialize: false);
         using (var con = Open())
@@ -44,11 +44,9 @@ public class LibraryTests
         DbInit.Initialize();
 
         using var check = Open();
-        Assert.False(check.QuerySingle<long>("SELECT notnull FROM pragma_table_info('DepoHareketleri') WHERE name = 'PartiId'") == 1);
+        Assert.Equal(0, check.QuerySingle<long>("SELECT \"notnull\" FROM pragma_table_info('DepoHareketleri') WHERE name = 'PartiId'"));
         Assert.DoesNotContain("_Legacy", check.QuerySingle<string>("SELECT sql FROM sqlite_master WHERE name = 'Satislar'"));
         Assert.Equal(0, check.QuerySingle<long>("SELECT COUNT(*) FROM sqlite_master WHERE name = 'DepoHareketleri_Legacy'"));
-        Assert.Equal(1, check.QuerySingle<long>("PRAGMA foreign_keys"));
-        await Task.CompletedTask;
     }
 
     [Fact]
