@@ -9,37 +9,8 @@ using Avalonia.Markup.Xaml;
 
 namespace QuateVel.App.Controls
 {
-    public class ComparisonSummaryPanel : UserControl
+    public partial class ComparisonSummaryPanel : UserControl
     {
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock PeriodText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal ComboBox PeriodBox;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock TotalTitleText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock TotalValueText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock TotalDetailText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock CountValueText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock CountDetailText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock AverageTitleText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock AverageValueText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock AverageDetailText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock TopGroupText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock MaxText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock MinText;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        internal TextBlock EmptyStateText;
-
         public event EventHandler<ComparisonPeriodType>? PeriodChanged;
 
         public ComparisonSummaryPanel()
@@ -50,10 +21,10 @@ namespace QuateVel.App.Controls
 
         public ComparisonPeriodType SelectedPeriod => PeriodBox.SelectedIndex switch
         {
-            0 => ComparisonPeriodType.BugunDun,
-            1 => ComparisonPeriodType.BuHaftaGecenHafta,
-            3 => ComparisonPeriodType.BuYilGecenYil,
-            _ => ComparisonPeriodType.BuAyGecenAy
+            0 => ComparisonPeriodType.TodayVsYesterday,
+            1 => ComparisonPeriodType.ThisWeekVsPreviousWeek,
+            3 => ComparisonPeriodType.ThisYearVsPreviousYear,
+            _ => ComparisonPeriodType.ThisMonthVsPreviousMonth
         };
 
         public void SetComparison(
@@ -131,32 +102,6 @@ namespace QuateVel.App.Controls
         {
             var number = FormatNumber(value);
             return string.IsNullOrWhiteSpace(suffix) ? number : $"{number} {suffix}";
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.11.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-
-            var nameScope = this.FindNameScope();
-            PeriodText = nameScope?.Find<TextBlock>("PeriodText")!;
-            PeriodBox = nameScope?.Find<ComboBox>("PeriodBox")!;
-            TotalTitleText = nameScope?.Find<TextBlock>("TotalTitleText")!;
-            TotalValueText = nameScope?.Find<TextBlock>("TotalValueText")!;
-            TotalDetailText = nameScope?.Find<TextBlock>("TotalDetailText")!;
-            CountValueText = nameScope?.Find<TextBlock>("CountValueText")!;
-            CountDetailText = nameScope?.Find<TextBlock>("CountDetailText")!;
-            AverageTitleText = nameScope?.Find<TextBlock>("AverageTitleText")!;
-            AverageValueText = nameScope?.Find<TextBlock>("AverageValueText")!;
-            AverageDetailText = nameScope?.Find<TextBlock>("AverageDetailText")!;
-            TopGroupText = nameScope?.Find<TextBlock>("TopGroupText")!;
-            MaxText = nameScope?.Find<TextBlock>("MaxText")!;
-            MinText = nameScope?.Find<TextBlock>("MinText")!;
-            EmptyStateText = nameScope?.Find<TextBlock>("EmptyStateText")!;
         }
     }
 }

@@ -112,9 +112,16 @@ public partial class AreasModuleView : UserControl
             return;
         }
 
-        await _repo.DeleteAsync(row.Id);
-        ResetForm();
-        await ReloadAsync();
+        try
+        {
+            await _repo.DeleteAsync(row.Id);
+            ResetForm();
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Hata: {ex.Message}");
+        }
     }
 
     private void ResetForm()
@@ -138,13 +145,15 @@ public partial class AreasModuleView : UserControl
                     $"alanlar-{DateTime.Now:yyyyMMdd-HHmmss}.xlsx",
                     "Alanlar",
                     rows,
+                    [
                     new ExcelExportColumn<AreaRow>("Id", x => x.Id, ExcelValueKind.Number),
                     new ExcelExportColumn<AreaRow>("Ad", x => x.Ad, ExcelValueKind.Text),
                     new ExcelExportColumn<AreaRow>("Tür", x => x.Tur, ExcelValueKind.Text),
                     new ExcelExportColumn<AreaRow>("Konum", x => x.Konum, ExcelValueKind.Text),
                     new ExcelExportColumn<AreaRow>("Metrekare", x => x.Metrekare, ExcelValueKind.Number),
                     new ExcelExportColumn<AreaRow>("Notlar", x => x.Notlar, ExcelValueKind.Text),
-                    new ExcelExportColumn<AreaRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)))
+                    new ExcelExportColumn<AreaRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)
+                    ]))
             {
                 await ShowMessageAsync("Excel raporu başarıyla oluşturuldu.");
             }

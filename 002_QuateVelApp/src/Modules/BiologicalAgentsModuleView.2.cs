@@ -5,7 +5,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using QuateVel.App.Services;
-using QuateVel.App.Services.Security;
 using QuateVel.Licensing;
 using QuateVel.Data;
 using ClosedXML.Excel;

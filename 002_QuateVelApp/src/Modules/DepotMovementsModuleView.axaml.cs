@@ -112,6 +112,8 @@ public partial class DepotMovementsModuleView : UserControl
         SelectComboBoxItem(StatusBox, row.Durum);
     }
 
+    private void SaveMovement_Click(object? sender, RoutedEventArgs e) => Save();
+
     private void NewMovement_Click(object? sender, RoutedEventArgs e) => ResetForm();
 
     private void ComparisonPanel_PeriodChanged(object? sender, ComparisonPeriodType e)
@@ -167,7 +169,4 @@ public partial class DepotMovementsModuleView : UserControl
             await ShowMessageAsync("Excel'e aktarma başarısız: " + ex.Message);
         }
     }
-
-    private sealed record BatchOption(long Id, string Display, string Status);
-    private sealed record DepotOption(long Id, string Display, string Type, bool IsActive = true);
 }

@@ -12,6 +12,54 @@ namespace QuateVel.App.Modules
 {
     public partial class DepotMovementsModuleView : UserControl
     {
+        private ComboBox BatchFilterBox = null!;
+        private ComboBox DepotFilterBox = null!;
+        private ComboBox BatchBox = null!;
+        private ComboBox MovementTypeBox = null!;
+        private ComboBox DepotBox = null!;
+        private TextBox DateBox = null!;
+        private TextBox TimeBox = null!;
+        private TextBox AmountBox = null!;
+        private TextBox UnitBox = null!;
+        private ComboBox SourceDepotBox = null!;
+        private ComboBox TargetDepotBox = null!;
+        private TextBox ResponsibleBox = null!;
+        private TextBox DocumentNoBox = null!;
+        private TextBox DescriptionBox = null!;
+        private ComboBox StatusBox = null!;
+        private TextBlock MovementCountText = null!;
+        private ComparisonSummaryPanel ComparisonPanel = null!;
+        private ListBox MovementsListBox = null!;
+        private TextBlock StockSummaryText = null!;
+        private TextBlock BatchTotalStockText = null!;
+        private ListBox StockSummaryListBox = null!;
+
+        private void InitializeComponent()
+        {
+            BuildLayout();
+            BatchFilterBox = this.FindControl<ComboBox>("BatchFilterBox")!;
+            DepotFilterBox = this.FindControl<ComboBox>("DepotFilterBox")!;
+            BatchBox = this.FindControl<ComboBox>("BatchBox")!;
+            MovementTypeBox = this.FindControl<ComboBox>("MovementTypeBox")!;
+            DepotBox = this.FindControl<ComboBox>("DepotBox")!;
+            DateBox = this.FindControl<TextBox>("DateBox")!;
+            TimeBox = this.FindControl<TextBox>("TimeBox")!;
+            AmountBox = this.FindControl<TextBox>("AmountBox")!;
+            UnitBox = this.FindControl<TextBox>("UnitBox")!;
+            SourceDepotBox = this.FindControl<ComboBox>("SourceDepotBox")!;
+            TargetDepotBox = this.FindControl<ComboBox>("TargetDepotBox")!;
+            ResponsibleBox = this.FindControl<TextBox>("ResponsibleBox")!;
+            DocumentNoBox = this.FindControl<TextBox>("DocumentNoBox")!;
+            DescriptionBox = this.FindControl<TextBox>("DescriptionBox")!;
+            StatusBox = this.FindControl<ComboBox>("StatusBox")!;
+            MovementCountText = this.FindControl<TextBlock>("MovementCountText")!;
+            ComparisonPanel = this.FindControl<ComparisonSummaryPanel>("ComparisonPanel")!;
+            MovementsListBox = this.FindControl<ListBox>("MovementsListBox")!;
+            StockSummaryText = this.FindControl<TextBlock>("StockSummaryText")!;
+            BatchTotalStockText = this.FindControl<TextBlock>("BatchTotalStockText")!;
+            StockSummaryListBox = this.FindControl<ListBox>("StockSummaryListBox")!;
+        }
+
         private void BuildLayout()
         {
             var nameScope = new NameScope();
@@ -237,8 +285,8 @@ namespace QuateVel.App.Modules
                 Background = Brushes.Transparent,
                 ItemTemplate = new FuncDataTemplate<DepotMovementRow>((_, _) => CreateTemplateRow(
                     "1.5*,1.2*,1.2*,*,*,*,*,1.5*,1.5*,2*",
-                    "BatchNumber", "MovementType", "Depot", "MovementDate", "MovementTime",
-                    "Quantity", "Unit", "SourceDepot", "TargetDepot", "Description"))
+                    "PartiNo", "HareketTuruGorunen", "DepoAd", "Tarih", "Saat",
+                    "Miktar", "Birim", "KaynakDepoAd", "HedefDepoAd", "Aciklama"))
             }, "MovementsListBox");
             movementsListBox.SelectionChanged += MovementsListBox_SelectionChanged;
             movementsBorder.Child = movementsListBox;
@@ -289,7 +337,7 @@ namespace QuateVel.App.Modules
                 Background = Brushes.Transparent,
                 ItemTemplate = new FuncDataTemplate<DepotStockSummaryRow>((_, _) => CreateTemplateRow(
                     "2*,*,*,*,1.5*",
-                    "BatchNumber", "Depot", "Quantity", "Unit", "StockStatus"))
+                    "PartiNo", "DepoAd", "StokMiktari", "Birim"))
             }, "StockSummaryListBox");
             Grid.SetRow(stockSummaryListBox, 3);
             summaryGrid.Children.Add(stockSummaryListBox);

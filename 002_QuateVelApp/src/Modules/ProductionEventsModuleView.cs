@@ -74,21 +74,21 @@ public partial class ProductionEventsModuleView : UserControl
                 AddDetail(details, "GuvenliHasatTarihi", safeHarvestDate);
 
                 plantHealthSync = new PlantHealthSyncDraft(
-                    Target: reasonValue,
-                    Treatment: "Karantina Uygulamasi",
-                    Material: null,
-                    Instruction: null,
-                    PesticideUsed: amount,
+                    PestOrDiseaseName: reasonValue,
+                    UsedProductName: "Karantina Uygulamasi",
+                    ActiveIngredient: null,
+                    Dose: null,
+                    UsedAmount: amount,
                     Unit: unit,
-                    QuarantineDaysRemaining: durationValue,
+                    QuarantineDays: durationValue,
                     SafeHarvestDate: safeHarvestDate,
-                    EventDescription: BuildNotes(
+                    Notes: BuildNotes(
                         description,
                         ("Uygulama Türü", QuarantineEventType),
                         ("Karantina Sebebi", reasonValue),
                         ("Karantina Süresi", durationValue.ToString(CultureInfo.InvariantCulture)),
                         ("Güvenli Hasat Tarihi", safeHarvestDate)),
-                    EventDate: null);
+                    OverrideDate: null);
                 break;
             }
 
@@ -207,22 +207,22 @@ public partial class ProductionEventsModuleView : UserControl
                 AddDetail(details, "KarantinaSuresiGun", quarantineDays?.ToString(CultureInfo.InvariantCulture));
 
                 plantHealthSync = new PlantHealthSyncDraft(
-                    Target: targetValue,
-                    Treatment: productValue,
-                    Material: activeIngredientValue,
-                    Instruction: doseValue,
-                    PesticideUsed: amount,
+                    PestOrDiseaseName: targetValue,
+                    UsedProductName: productValue,
+                    ActiveIngredient: activeIngredientValue,
+                    Dose: doseValue,
+                    UsedAmount: amount,
                     Unit: unit,
-                    QuarantineDaysRemaining: quarantineDays,
+                    QuarantineDays: quarantineDays,
                     SafeHarvestDate: safeHarvestDate,
-                    EventDescription: BuildNotes(
+                    Notes: BuildNotes(
                         description,
                         ("Uygulama Türü", "Kimyasal Mücadele"),
                         ("Bitki Koruma Ürünü", productValue),
                         ("Etken Madde", activeIngredientValue),
                         ("Zararlı / Hastalık", targetValue),
                         ("Doz", doseValue)),
-                    EventDate: null);
+                    OverrideDate: null);
                 break;
             }
 
@@ -257,26 +257,26 @@ public partial class ProductionEventsModuleView : UserControl
                     ("Hedef Zararlı", targetValue));
 
                 plantHealthSync = new PlantHealthSyncDraft(
-                    Target: targetValue,
-                    Treatment: selectedBiologicalProduct.DisplayName,
-                    Material: "Biyolojik Mücadele",
-                    Instruction: controlPeriodValue,
-                    PesticideUsed: usedAmount,
+                    PestOrDiseaseName: targetValue,
+                    UsedProductName: selectedBiologicalProduct.DisplayName,
+                    ActiveIngredient: "Biyolojik Mücadele",
+                    Dose: controlPeriodValue,
+                    UsedAmount: usedAmount,
                     Unit: unit,
-                    QuarantineDaysRemaining: null,
+                    QuarantineDays: null,
                     SafeHarvestDate: null,
-                    EventDescription: biologicalEvolutionNote,
-                    EventDate: null);
+                    Notes: biologicalEvolutionNote,
+                    OverrideDate: null);
 
                 biologicalUsage = new BiologicalUsageDraft(
-                    BiologicalAgentProductId: selectedBiologicalProduct.Id,
-                    BiologicalAgentLotId: selectedBiologicalLot.Id,
-                    TargetPestOrDisease: targetValue,
-                    Amount: usedAmount,
+                    ProductId: selectedBiologicalProduct.Id,
+                    LotId: selectedBiologicalLot.Id,
+                    TargetPest: targetValue,
+                    UsedAmount: usedAmount,
                     Unit: unit,
-                    UsedAt: eventDate.ToString("dd.MM.yyyy", CultureInfo.GetCultureInfo("tr-TR")),
+                    ApplicationDate: eventDate.ToString("dd.MM.yyyy", CultureInfo.GetCultureInfo("tr-TR")),
                     ControlPeriod: controlPeriodValue,
-                    EventDescription: biologicalEvolutionNote);
+                    Notes: biologicalEvolutionNote);
                 break;
             }
 
@@ -301,15 +301,15 @@ public partial class ProductionEventsModuleView : UserControl
                 AddDetail(details, "HedefZararli", targetValue);
 
                 plantHealthSync = new PlantHealthSyncDraft(
-                    Target: targetValue,
-                    Treatment: trapTypeDisplay,
-                    Material: pheromoneTypeValue,
-                    Instruction: controlPeriodValue,
-                    PesticideUsed: amount,
+                    PestOrDiseaseName: targetValue,
+                    UsedProductName: trapTypeDisplay,
+                    ActiveIngredient: pheromoneTypeValue,
+                    Dose: controlPeriodValue,
+                    UsedAmount: amount,
                     Unit: unit,
-                    QuarantineDaysRemaining: null,
+                    QuarantineDays: null,
                     SafeHarvestDate: null,
-                    EventDescription: BuildNotes(
+                    Notes: BuildNotes(
                         description,
                         ("Uygulama Türü", "Biyoteknik Mücadele"),
                         ("Tuzak Türü", trapTypeDisplay),
@@ -317,7 +317,7 @@ public partial class ProductionEventsModuleView : UserControl
                         ("Kurulum Tarihi", setupDateValue),
                         ("Kontrol Periyodu", controlPeriodValue),
                         ("Hedef Zararlı", targetValue)),
-                    EventDate: evolutionEventDate);
+                    OverrideDate: evolutionEventDate);
                 break;
             }
 

@@ -67,7 +67,7 @@ public partial class StockItemsModuleView : UserControl
 
     private async Task LoadLookupsAsync()
     {
-        _itemRows = (await _stockItemsRepository.GetManagementItemsAsync(includePassive: true)).ToList();
+        _itemRows = (await _stockItemsRepository.GetManagementItemsAsync(includeInactive: true)).ToList();
         _itemOptions = _itemRows
             .Select(x => new ItemOption(x.Id, x.Name, x.Unit, x.Active == 1))
             .ToList();
@@ -89,11 +89,11 @@ public partial class StockItemsModuleView : UserControl
 
     private async Task ReloadAsync()
     {
-        _itemRows = (await _stockItemsRepository.GetManagementItemsAsync(includePassive: true)).ToList();
+        _itemRows = (await _stockItemsRepository.GetManagementItemsAsync(includeInactive: true)).ToList();
         ItemsListBox.ItemsSource = _itemRows.ToList();
         ItemCountText.Text = _itemRows.Count == 0 ? "Kayıt yok." : $"{_itemRows.Count} stok ürünü listeleniyor.";
 
-        _lotRows = (await _stockItemsRepository.GetLotsWithItemAndDepotAsync(_selectedItemFilterId, includePassive: true)).ToList();
+        _lotRows = (await _stockItemsRepository.GetLotsWithItemAndDepotAsync(_selectedItemFilterId, includeInactiveLots: true)).ToList();
         LotsListBox.ItemsSource = _lotRows.ToList();
         LotCountText.Text = _lotRows.Count == 0
             ? "Kayıt yok."
@@ -209,7 +209,7 @@ public partial class StockItemsModuleView : UserControl
 
     private async Task ReloadLotsForSelectedItemAsync()
     {
-        _lotRows = (await _stockItemsRepository.GetLotsWithItemAndDepotAsync(_selectedItemFilterId, includePassive: true)).ToList();
+        _lotRows = (await _stockItemsRepository.GetLotsWithItemAndDepotAsync(_selectedItemFilterId, includeInactiveLots: true)).ToList();
         LotsListBox.ItemsSource = _lotRows.ToList();
         LotCountText.Text = _lotRows.Count == 0
             ? "Kayıt yok."

@@ -18,11 +18,6 @@ public partial class App : Application
     private readonly BackupService _backupService = new();
     private AuthenticatedUser? _activeUser;
 
-    public override void Initialize()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)

@@ -92,7 +92,7 @@ public sealed class BooleanYesNoConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        return value is true ? "Evet" : "Hayır";
+        return value is true or 1L or 1 ? "Evet" : "Hayır";
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

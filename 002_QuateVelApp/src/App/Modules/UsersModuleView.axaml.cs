@@ -12,9 +12,9 @@ public partial class UsersModuleView : UserControl
     private readonly ObservableCollection<UserListItem> _rows = [];
     private readonly IReadOnlyList<RoleOption> _roles =
     [
-        new(Core.Security.UserRole.Admin, "Yönetici"),
+        new(Core.Security.UserRole.Yonetici, "Yönetici"),
         new(Core.Security.UserRole.Muhendis, "Mühendis"),
-        new(Core.Security.UserRole.Depo, "Depo / Sevkiyat"),
+        new(Core.Security.UserRole.DepoSevkiyat, "Depo / Sevkiyat"),
         new(Core.Security.UserRole.Muhasebe, "Muhasebe")
     ];
     private UserListItem? _selected;
@@ -23,7 +23,7 @@ public partial class UsersModuleView : UserControl
     {
         _currentUser = currentUser;
         InitializeComponent();
-        BusinessProfileCard.IsVisible = _currentUser.Rol == Core.Security.UserRole.Admin;
+        BusinessProfileCard.IsVisible = _currentUser.Rol == Core.Security.UserRole.Yonetici;
         RoleComboBox.ItemsSource = _roles;
         RoleComboBox.SelectedIndex = 0;
         UsersListBox.ItemsSource = _rows;
@@ -48,7 +48,7 @@ public partial class UsersModuleView : UserControl
 
     private async Task LoadBusinessProfileAsync()
     {
-        if (_currentUser.Rol != Core.Security.UserRole.Admin)
+        if (_currentUser.Rol != Core.Security.UserRole.Yonetici)
             return;
 
         var data = await _service.GetBusinessProfileAsync();
@@ -157,7 +157,7 @@ public partial class UsersModuleView : UserControl
         if (!await AppLicenseService.EnsureFeatureAsync(this, LicenseFeature.KullaniciYonetimi))
             return;
 
-        if (_currentUser.Rol != Core.Security.UserRole.Admin)
+        if (_currentUser.Rol != Core.Security.UserRole.Yonetici)
             return;
 
         var result = await _service.SaveBusinessProfileAsync(

@@ -12,7 +12,7 @@ namespace QuateVel.App.Modules;
 
 public partial class BiologicalAgentsModuleView : UserControl
 {
-    private const string ModuleTitle = "Biyolojik Ajanlar";
+    public const string ModuleTitle = "Biyolojik Ajanlar";
     private const string ReportTitle = "Biyolojik Ajanlar Raporu";
     private const string ReportSectionTitle = "Biyolojik Ajan Lotları";
     private const string FileNamePrefix = "biyolojik-ajanlar";

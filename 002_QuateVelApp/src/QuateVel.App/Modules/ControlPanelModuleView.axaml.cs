@@ -8,7 +8,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using QuateVel.App.Services;
 using QuateVel.Data;
-using QuateVel.Core.Models;
 using QuateVel.Core.Reporting;
 using ClosedXML.Excel;
 

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using QuateVel.Core.Accounting;
-using QuateVel.Core.Models;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;

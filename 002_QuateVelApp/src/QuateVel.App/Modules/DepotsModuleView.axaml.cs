@@ -104,9 +104,16 @@ public partial class DepotsModuleView : UserControl
             return;
         }
 
-        await _repo.DeleteAsync(row.Id);
-        await ReloadAsync();
-        ResetForm();
+        try
+        {
+            await _repo.DeleteAsync(row.Id);
+            await ReloadAsync();
+            ResetForm();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Hata: {ex.Message}");
+        }
     }
 
     void ResetForm()
@@ -166,6 +173,7 @@ public partial class DepotsModuleView : UserControl
                 $"depolar-{DateTime.Now:yyyyMMdd-HHmmss}.xlsx",
                 "Depolar",
                 rows,
+                [
                 new ExcelExportColumn<DepotRow>("Id", x => x.Id, ExcelValueKind.Number),
                 new ExcelExportColumn<DepotRow>("Ad", x => x.Ad),
                 new ExcelExportColumn<DepotRow>("Tür", x => x.Tur),
@@ -177,7 +185,8 @@ public partial class DepotsModuleView : UserControl
                 new ExcelExportColumn<DepotRow>("Kapasite Birim", x => x.KapasiteBirim),
                 new ExcelExportColumn<DepotRow>("Aktif", x => x.AktifMi == 1L ? "Evet" : "Hayır"),
                 new ExcelExportColumn<DepotRow>("Notlar", x => x.Notlar),
-                new ExcelExportColumn<DepotRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)))
+                new ExcelExportColumn<DepotRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)
+                ]))
             {
                 await ShowMessageAsync("Excel raporu başarıyla oluşturuldu.");
             }
@@ -199,6 +208,7 @@ public partial class DepotsModuleView : UserControl
                 "Depolar Raporu",
                 "Depolar",
                 rows,
+                [
                 new ExcelExportColumn<DepotRow>("Id", x => x.Id, ExcelValueKind.Number),
                 new ExcelExportColumn<DepotRow>("Ad", x => x.Ad),
                 new ExcelExportColumn<DepotRow>("Tür", x => x.Tur),
@@ -210,7 +220,8 @@ public partial class DepotsModuleView : UserControl
                 new ExcelExportColumn<DepotRow>("Kapasite Birim", x => x.KapasiteBirim),
                 new ExcelExportColumn<DepotRow>("Aktif", x => x.AktifMi == 1L ? "Evet" : "Hayır"),
                 new ExcelExportColumn<DepotRow>("Notlar", x => x.Notlar),
-                new ExcelExportColumn<DepotRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)))
+                new ExcelExportColumn<DepotRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)
+                ]))
             {
                 await ShowMessageAsync("PDF raporu başarıyla oluşturuldu.");
             }
@@ -232,6 +243,7 @@ public partial class DepotsModuleView : UserControl
                 "Depolar Raporu",
                 "Depolar",
                 rows,
+                [
                 new ExcelExportColumn<DepotRow>("Id", x => x.Id, ExcelValueKind.Number),
                 new ExcelExportColumn<DepotRow>("Ad", x => x.Ad),
                 new ExcelExportColumn<DepotRow>("Tür", x => x.Tur),
@@ -243,7 +255,8 @@ public partial class DepotsModuleView : UserControl
                 new ExcelExportColumn<DepotRow>("Kapasite Birim", x => x.KapasiteBirim),
                 new ExcelExportColumn<DepotRow>("Aktif", x => x.AktifMi == 1L ? "Evet" : "Hayır"),
                 new ExcelExportColumn<DepotRow>("Notlar", x => x.Notlar),
-                new ExcelExportColumn<DepotRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)))
+                new ExcelExportColumn<DepotRow>("Oluşturma Tarihi", x => x.OlusturmaTarihi, ExcelValueKind.DateTime)
+                ]))
             {
                 await ShowMessageAsync("Yazdırma için geçici PDF açıldı. Yazıcıyı açılan PDF görüntüleyicisinden seçebilirsin.");
             }

@@ -185,10 +185,17 @@ public partial class ProductionBatchesModuleView : UserControl
             return;
         }
 
-        await _repo.DeleteAsync(row.Id);
-        await ReloadAsync();
-        ResetForm();
-        await EnsureGeneratedPartyNoAsync();
+        try
+        {
+            await _repo.DeleteAsync(row.Id);
+            await ReloadAsync();
+            ResetForm();
+            await EnsureGeneratedPartyNoAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void ExportExcel_Click(object? sender, RoutedEventArgs e)

@@ -25,7 +25,7 @@ public partial class ProductionEventsModuleView : UserControl
 
     private async Task LoadFormulaProductsAsync(long? selectedProductId = null, long? selectedLotId = null)
     {
-        _biologicalProductOptions = await _biologicalAgentsRepository.GetProductLookupAsync(includeInactive: true);
+        _biologicalProductOptions = await _biologicalAgentsRepository.GetProductLookupAsync(activeOnly: false);
         BiologicalProductBox.ItemsSource = _biologicalProductOptions.ToList();
         BiologicalProductBox.SelectedItem = _biologicalProductOptions.FirstOrDefault(x => x.Id == selectedProductId);
         if (BiologicalProductBox.SelectedItem is null)

@@ -19,7 +19,7 @@ public partial class ProductionEventsModuleView : UserControl
 
         _editingId = row.Id;
         BatchBox.SelectedItem = _batchOptions.FirstOrDefault(x => x.Id == row.PartiId);
-        EventTypeBox.SelectedItem = EventTypeOptions.FirstOrDefault(x => x.Value == row.OlayTuru);
+        EventTypeBox.SelectedItem = EventTypeBox.Items.OfType<OptionItem>().FirstOrDefault(x => x.Value == row.OlayTuru);
         SyncEventTypeDisplay();
         DateBox.Text = DisplayFormatter.InputDate(row.Tarih);
         TimeBox.Text = row.Saat ?? string.Empty;
@@ -37,6 +37,8 @@ public partial class ProductionEventsModuleView : UserControl
         await ApplySpecialDetails(details);
         RefreshSpecialFieldState();
     }
+
+    private async void SaveEvent_Click(object? sender, RoutedEventArgs e) => await SaveAsync();
 
     private void NewEvent_Click(object? sender, RoutedEventArgs e) => ResetForm();
 

@@ -1,10 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using QuateVel.App.Forms;
 using QuateVel.App.Services;
 using QuateVel.Core.Reporting;
 using Microsoft.Data.Sqlite;
-using QuateVel.Core.Services;
 using QuateVel.Data;
 
 namespace QuateVel.App.Modules;
@@ -16,7 +14,7 @@ public partial class ProductionEventsModuleView
         await LoadEventTypePreferencesAsync();
         await LoadBatchesAsync();
         await LoadAreasAsync();
-        await LoadBiologicalAgentsAsync();
+        await LoadFormulaProductsAsync();
         await LoadConsumableStockItemsAsync((EventTypeBox.SelectedItem as OptionItem)?.Value);
         await LoadNutrientStockItemsAsync((EventTypeBox.SelectedItem as OptionItem)?.Value);
         await ReloadAsync();
@@ -61,8 +59,8 @@ public partial class ProductionEventsModuleView
         _biologicalLotOptions = productId == null
             ? Array.Empty<BiologicalAgentLotLookupRow>()
             : await _biologicalAgentsRepository.GetLotLookupAsync(
-                biologicalAgentProductId: productId.Value,
-                includeFinishedLots: false);
+                productId: productId.Value,
+                includeExpired: false);
 
         BiologicalLotBox.ItemsSource = _biologicalLotOptions.ToList();
 
@@ -516,16 +514,16 @@ public partial class ProductionEventsModuleView
                 time,
                 draft.Amount,
                 draft.Unit,
-                toCariHesabiId: draft.DepotId,
-                storageFacilityId: null,
-                sourceModule: "ProductionEvents",
-                sourceRecordId: eventId,
-                referenceNo: eventType,
-                affectsStock: true,
-                responsible: responsible,
-                location: null,
-                notes: movementNotes,
-                status: "Kesin");
+                kaynakDepoId: draft.DepotId,
+                hedefDepoId: null,
+                kaynakModul: "ProductionEvents",
+                kaynakKayitId: eventId,
+                kaynakTip: eventType,
+                otomatikOlustu: true,
+                sorumluKisi: responsible,
+                belgeNo: null,
+                aciklama: movementNotes,
+                durum: "Kesin");
 
             return;
         }
@@ -533,25 +531,25 @@ public partial class ProductionEventsModuleView
         await _depotMovementsRepository.UpdateStockLotMovementAsync(
             con,
             tx,
-            movementId: existingMovement.Id,
+            id: existingMovement.Id,
             stockItemId: draft.StockItemId,
             stockLotId: draft.StockLotId,
-            depotId: draft.DepotId,
+            depoId: draft.DepotId,
             hareketTuru: "DepodanCikis",
-            hareketTarihi: date,
-            hareketSaati: time,
+            tarih: date,
+            saat: time,
             miktar: draft.Amount,
             birim: draft.Unit,
-            toCariHesabiId: draft.DepotId,
-            storageFacilityId: null,
-            sourceModule: "ProductionEvents",
-            sourceRecordId: eventId,
-            referenceNo: eventType,
-            affectsStock: true,
-            affectsStockExplicit: false,
-            responsible: responsible,
-            location: null,
-            notes: movementNotes,
-            status: "Kesin");
+            kaynakDepoId: draft.DepotId,
+            hedefDepoId: null,
+            kaynakModul: "ProductionEvents",
+            kaynakKayitId: eventId,
+            kaynakTip: eventType,
+            otomatikOlustu: true,
+            iptalEdildi: false,
+            sorumluKisi: responsible,
+            belgeNo: null,
+            aciklama: movementNotes,
+            durum: "Kesin");
     }
 }

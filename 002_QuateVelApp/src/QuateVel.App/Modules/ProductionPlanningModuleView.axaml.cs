@@ -13,9 +13,6 @@ namespace QuateVel.App.Modules;
 
 public partial class ProductionPlanningModuleView : UserControl
 {
-    private readonly ProductionPlanningRepository _repo;
-    private IReadOnlyList<ProductionPlanItemRow> _planItems = Array.Empty<ProductionPlanItemRow>();
-
     private async Task RefreshDetailPanelAsync(ProductionPlanItemRow item)
     {
         DetailTitleText.Text = item.PlanNo + " • " + item.CropName + (string.IsNullOrWhiteSpace(item.VarietyName) ? string.Empty : " / " + item.VarietyName);

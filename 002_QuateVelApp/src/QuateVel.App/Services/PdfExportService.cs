@@ -746,7 +746,7 @@ internal static class PdfExportService
             return string.Empty;
         }
 
-        if ((valueKind == ExcelValueKind.Number || valueKind == ExcelValueKind.Decimal) &&
+        if ((valueKind == ExcelValueKind.Number || valueKind == ExcelValueKind.Currency) &&
             TryConvertToDouble(value, out var number))
         {
             return number.ToString("#,##0.00", CultureInfo.GetCultureInfo("tr-TR"));

@@ -1,5 +1,3 @@
-using QuateVel.Core.Models;
-using QuateVel.Data.Repositories;
 using ClosedXML.Excel;
 
 namespace QuateVel.App.Services;

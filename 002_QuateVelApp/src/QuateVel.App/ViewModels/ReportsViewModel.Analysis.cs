@@ -1,7 +1,4 @@
 using QuateVel.App.Services;
-using QuateVel.Core.Logic;
-using QuateVel.Core.Models;
-using QuateVel.Data.Repositories;
 
 namespace QuateVel.App.Services;
 

@@ -1,8 +1,5 @@
 using QuateVel.App;
-using QuateVel.App.Models;
-using QuateVel.Core.Entities;
 using QuateVel.Core.Enums;
-using QuateVel.Core.Repositories;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;

@@ -42,7 +42,7 @@ public partial class ProductionEventsModuleView : UserControl
                 return;
             }
 
-            if (batch.Durum is "İptal" or "ImhaEdildi")
+            if (batch.Durum is "İptal" or "İmha Edildi")
             {
                 await ShowMessageAsync("İptal veya imha edilmis partilere yeni olay girilemez.");
                 return;
@@ -55,7 +55,7 @@ public partial class ProductionEventsModuleView : UserControl
                 return;
             }
 
-            if (batch.Durum == "Tamamlandi" && eventType is not "Gozlem" and not "KaliteKontrol")
+            if (batch.Durum == "Tamamlandı" && eventType is not "Gozlem" and not "KaliteKontrol")
             {
                 await ShowMessageAsync("Tamamlanmış partide yalnızca Gözlem ve Kalite Kontrol olayları girilebilir.");
                 return;
@@ -204,7 +204,7 @@ public partial class ProductionEventsModuleView : UserControl
             {
                 if (specialData.BiologicalUsageDraft is null)
                 {
-                    await _biologicalAgentsRepository.RemoveUsageByProductionEventAsync(savedEventId, suppressEvent: true);
+                    await _biologicalAgentsRepository.RemoveUsageByProductionEventAsync(savedEventId, restoreStock: true);
                 }
                 else
                 {
@@ -257,7 +257,7 @@ public partial class ProductionEventsModuleView : UserControl
             }
             catch (Exception syncEx)
             {
-                await _biologicalAgentsRepository.RemoveUsageByProductionEventAsync(savedEventId, suppressEvent: true);
+                await _biologicalAgentsRepository.RemoveUsageByProductionEventAsync(savedEventId, restoreStock: true);
                 await ReloadAsync();
                 ResetForm();
                 await ShowMessageAsync("Üretim olayı kaydedildi ancak Zararlı Organizma Kontrolü kaydı eşitlenemedi: " + syncEx.Message);

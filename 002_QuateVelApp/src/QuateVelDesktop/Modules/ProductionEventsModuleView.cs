@@ -51,58 +51,6 @@ public partial class ProductionEventsModuleView : UserControl
     private const string TankCleaningEventType = "TankTemizligi";
     private const string SubstrateChangeEventType = "SubstratDegisimi";
 
-    private static readonly OptionItem[] EventTypeOptions =
-    [
-        new("Fenolojik", "Fenolojik Gözlem"),
-        new("Gubreleme", "Gübreleme"),
-        new("Sulama", "Sulama"),
-        new("BiyolojikMucadele", "Biyolojik Mücadele"),
-        new("BiyoteknikMucadele", "Biyoteknik Mücadele"),
-        new("Ilaclama", "İlaçlama"),
-        new("Budama", "Budama"),
-        new("TaçKırma", "Taç Kırma"),
-        new("OnÜretim", "Ön Üretim"),
-        new("ÜretimBitiş", "Üretim Bitiş"),
-        new("Karantina", "Karantina"),
-        new("ZiyaretEden", "Ziyaret"),
-        new("Danışma", "Danışma"),
-        new("Asilama", "Aşılama"),
-        new("EcPhOlcumu", "EC/pH Ölçümü"),
-        new("BesinCozeltisiHazirlama", "Besin Çözeltisi Hazırlama"),
-        new("DrenajOlcumu", "Drenaj Ölçümü"),
-        new("TankDolumu", "Tank Dolumu"),
-        new("TankTemizligi", "Tank Temizliği"),
-        new("SubstratDegisimi", "Substrat Değişimi"),
-        new("Hasat", "Hasat"),
-        new("Paketleme", "Paketleme"),
-        new("Diğer", "Diğer")
-    ];
-
-    private static readonly OptionItem[] PriorityOptions =
-    [
-        new("Yuksek", "Yüksek"),
-        new("Orta", "Orta"),
-        new("Dusuk", "Düşük")
-    ];
-
-    private static readonly OptionItem[] StatusOptions =
-    [
-        new("Planli", "Planlı"),
-        new("Tamamlandi", "Tamamlandı"),
-        new("Iptal", "İptal"),
-        new("Gecikti", "Gecikti"),
-        new("Devam", "Devam")
-    ];
-
-    private static readonly OptionItem[] TrapTypeOptions =
-    [
-        new("SariYapiskanTuzak", "Sarı Yapışkan Tuzak"),
-        new("FeromonTuzagi", "Feromon Tuzağı"),
-        new("SicakSuTuzagi", "Sıcak Su Tuzağı"),
-        new("MetalliMavi", "Metalli Mavi"),
-        new("Diger", "Diğer")
-    ];
-
     public ProductionEventsModuleView(AuthenticatedUser currentUser)
     {
         _currentUser = currentUser;

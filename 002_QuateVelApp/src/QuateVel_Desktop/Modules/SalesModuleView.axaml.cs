@@ -136,7 +136,7 @@ public partial class SalesModuleView : UserControl
                 return;
             }
 
-            if (batch.Status is "Iptal" or "ImhaEdildi")
+            if (batch.Status is "İptal" or "İmha Edildi")
             {
                 await ShowMessageAsync("İptal veya imha edilmiş partiler için satış açılamaz.");
                 return;

@@ -107,9 +107,16 @@ public partial class SuppliersModuleView : UserControl
             return;
         }
 
-        await _repo.DeleteAsync(row.Id);
-        ResetForm();
-        await ReloadAsync();
+        try
+        {
+            await _repo.DeleteAsync(row.Id);
+            ResetForm();
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Hata: {ex.Message}");
+        }
     }
 
     private void ResetForm()

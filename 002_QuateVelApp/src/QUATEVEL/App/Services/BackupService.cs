@@ -127,7 +127,7 @@ public sealed class BackupService
 
     public async Task<BackupOperationResult> RestoreBackupAsync(string backupFilePath, AuthenticatedUser user)
     {
-        if (user.Rol is not UserRole.Admin)
+        if (user.Rol is not UserRole.Yonetici)
         {
             return new BackupOperationResult
             {

@@ -31,7 +31,7 @@ namespace QuateVel.App.Services
         public static async Task<LicenseRuntimeInfo> RefreshAsync(bool force = false)
         {
             var evaluated = await Manager.EvaluateAsync();
-            _current = await NetworkCoordinator.EvaluateAsync(evaluated, force: force);
+            _current = await NetworkCoordinator.EvaluateAsync(evaluated, forceRefresh: force);
             StatusChanged?.Invoke(_current);
             return _current;
         }
@@ -39,7 +39,7 @@ namespace QuateVel.App.Services
         public static async Task<LicenseRuntimeInfo> ImportAsync(string sourcePath)
         {
             var imported = await Manager.ImportLicenseAsync(sourcePath);
-            _current = await NetworkCoordinator.EvaluateAsync(imported, force: true);
+            _current = await NetworkCoordinator.EvaluateAsync(imported, forceRefresh: true);
             StatusChanged?.Invoke(_current);
             return _current;
         }

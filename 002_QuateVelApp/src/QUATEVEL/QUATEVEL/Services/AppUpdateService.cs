@@ -14,7 +14,7 @@ namespace QuateVel.App.Services
 {
     public sealed class AppUpdateService
     {
-        private static readonly Uri ManifestUri = new("https://updates.example/updates/quatevel/latest.json");
+        private static Uri ManifestUri => new(Environment.GetEnvironmentVariable("QUATEVEL_UPDATE_MANIFEST_URL") ?? "https://updates.example/updates/quatevel/latest.json");
         private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
         {
             PropertyNameCaseInsensitive = true,

@@ -57,10 +57,10 @@ public sealed class AuthService
         }
 
         var passwordHash = PasswordHasher.Hash(sifre);
-        var id = await _usersRepository.InsertAsync(adSoyad, kullaniciAdi, passwordHash, UserRole.Admin, true);
+        var id = await _usersRepository.InsertAsync(adSoyad, kullaniciAdi, passwordHash, UserRole.Yonetici, true);
         await _usersRepository.UpdateLastLoginAsync(id);
 
-        return (true, null, new AuthenticatedUser(id, adSoyad.Trim(), kullaniciAdi.Trim(), UserRole.Admin, DateTime.UtcNow));
+        return (true, null, new AuthenticatedUser(id, adSoyad.Trim(), kullaniciAdi.Trim(), UserRole.Yonetici, DateTime.UtcNow));
     }
 
     private async Task<string?> EnsureUniqueUsernameAsync(string kullaniciAdi, long? excludingId = null)

@@ -22,7 +22,7 @@ public partial class DepotMovementsModuleView : UserControl
                 return;
             }
 
-            if (selectedBatch.Status is "Iptal" or "ImhaEdildi")
+            if (selectedBatch.Status is "İptal" or "İmha Edildi")
             {
                 await ShowMessageAsync("Iptal veya imha edilmis partilere yeni hareket girilemez.");
                 return;
@@ -56,8 +56,8 @@ public partial class DepotMovementsModuleView : UserControl
             }
 
             var selectedDepot = DepotBox.SelectedItem as DepotOption;
-            var sourceDepot = SourceDepotBox.SelectedItem as DepotOption;
-            var targetDepot = TargetDepotBox.SelectedItem as DepotOption;
+            var sourceDepot = SourceDepotBox.SelectedItem is DepotOption { Id: not 0 } source ? source : null;
+            var targetDepot = TargetDepotBox.SelectedItem is DepotOption { Id: not 0 } target ? target : null;
 
             if (selectedDepot is null)
             {
@@ -133,6 +133,7 @@ public partial class DepotMovementsModuleView : UserControl
             var status = (StatusBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Kesin";
             var time = TimeBox.Text?.Trim();
             var enforcedTargetDepotId = movementType == "DepolarArasiTransfer" ? targetDepot?.Id ?? selectedDepot.Id : selectedDepot.Id;
+            var enforcedSourceDepotId = enforcedDepotId != 0 ? enforcedDepotId : sourceDepot?.Id;
 
             if (_selectedMovement is null)
             {
@@ -147,7 +148,7 @@ public partial class DepotMovementsModuleView : UserControl
                     time,
                     amount,
                     unit,
-                    sourceDepot?.Id,
+                    enforcedSourceDepotId,
                     targetDepot?.Id,
                     responsible,
                     documentNo,
@@ -165,7 +166,7 @@ public partial class DepotMovementsModuleView : UserControl
                     time,
                     amount,
                     unit,
-                    sourceDepot?.Id,
+                    enforcedSourceDepotId,
                     targetDepot?.Id,
                     responsible,
                     documentNo,

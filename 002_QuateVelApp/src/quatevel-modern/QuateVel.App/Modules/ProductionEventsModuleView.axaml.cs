@@ -1,23 +1,17 @@
 using QuateVel.App.Services;
-using QuateVel.Core.Abstractions;
-using QuateVel.Core.Models;
 using QuateVel.Data;
-using QuateVel.Data.Repositories;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
 using QuateVel.App.Controls;
-using QuateVel.App.ViewModels;
 using Avalonia.Platform.Storage;
 using ClosedXML.Excel;
 using ClosedXML.Excel.Drawings;
 using Dapper;
 using Microsoft.Data.Sqlite;
 
-using QuateVel.App.Helpers;
 using System.Collections.Generic;
 using System.Text.Json;
-using QuateVel.App.Localization;
 
 namespace QuateVel.App.Modules;
 

@@ -25,7 +25,7 @@ internal static class ExcelExportService
         string worksheetName,
         IReadOnlyList<T> rows,
         IReadOnlyList<ExcelExportColumn<T>> columns,
-        QuateVel.App.ReportAnalysisSection? analysis = null)
+        ReportAnalysisSection? analysis = null)
     {
         if (!await AppLicenseService.EnsureFeatureAsync(ownerControl, LicenseFeature.DisaAktarma))
         {
@@ -98,7 +98,7 @@ internal static class ExcelExportService
         }
     }
 
-    private static int WriteAnalysisSummary(IXLWorksheet worksheet, QuateVel.App.ReportAnalysisSection analysis, int columnCount)
+    private static int WriteAnalysisSummary(IXLWorksheet worksheet, ReportAnalysisSection analysis, int columnCount)
     {
         var summaryColumns = Math.Max(columnCount, 8);
         worksheet.Cell(1, 1).Value = "Rapor Özeti";

@@ -14,8 +14,6 @@ namespace QuateVel.App.Modules;
 public partial class ControlPanelModuleView : UserControl
 
 {
-	private static readonly CultureInfo TrCulture = CultureInfo.GetCultureInfo("tr-TR");
-
 	private void BindSales(IReadOnlyList<ControlPanelSaleRow> recentSales, IReadOnlyList<ControlPanelSaleRow> pendingShipments)
 	{
 		List<string> items = recentSales.Select((ControlPanelSaleRow x) => $"Satış | {x.SaleNo} | {x.CustomerName} | {x.DateText} | {FormatMoney(x.TotalAmount, x.Currency)} | {x.Status}")

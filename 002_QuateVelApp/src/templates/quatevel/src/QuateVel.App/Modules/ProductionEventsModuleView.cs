@@ -3,15 +3,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using QuateVel.App.Services;
-using QuateVel.UiToolkit;
-using QuateVel.UiToolkit.Controls;
-using QuateVel.UiToolkit.Components;
-using QuateVel.Application.Services;
-using QuateVel.Core.Models;
-using QuateVel.Data.Repositories;
 using Microsoft.Data.Sqlite;
 using TextBox = Avalonia.Controls.TextBox;
-using Button = QuateVel.UiToolkit.Components.AgroButton;
 
 namespace QuateVel.App.Modules;
 
@@ -22,12 +15,12 @@ public partial class ProductionEventsModuleView : UserControl
         public override string ToString() => Label;
     }
 
-    private sealed record BatchOption(long Id, string DisplayName, string BaslangicTarihi, string Durum, string ProductName, bool IsAll)
+    private sealed record BatchOption(long Id, string DisplayName, string BaslangicTarihi, string Durum, string ProductName, bool IsAll = false)
     {
         public override string ToString() => DisplayName;
     }
 
-    private sealed record AreaOption(long Id, string DisplayName, bool IsAll)
+    private sealed record AreaOption(long Id, string DisplayName, bool IsAll = false)
     {
         public override string ToString() => DisplayName;
     }
