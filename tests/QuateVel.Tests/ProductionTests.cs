@@ -35,6 +35,7 @@ public class ProductionTests
     [AvaloniaFact]
     public async Task Batches_GenerateNo_SaveUpdate_Filter_Delete()
     {
+        TestUi.CloseAll();
         TestSetup.FreshDataFolder();
         var year = DateTime.Today.Year;
         var view = new ProductionBatchesModuleView();
@@ -87,6 +88,7 @@ public class ProductionTests
     [AvaloniaFact]
     public async Task Batches_DeleteInUse_ShowsMessageAndKeepsBatch()
     {
+        TestUi.CloseAll();
         TestSetup.FreshDataFolder();
         var batchId = await AddBatchAsync("2025-DOMA-001", "Domates");
         var supplierId = await new SuppliersRepository().InsertAsync("Tohumcu", "Tohum", false, null, null, null, null);
@@ -110,6 +112,7 @@ public class ProductionTests
     [AvaloniaFact]
     public async Task SeedPurchases_SaveAgainstBatch_EditAndList()
     {
+        TestUi.CloseAll();
         TestSetup.FreshDataFolder();
         var batchId = await AddBatchAsync("2025-DOMA-001", "Domates");
         await new SuppliersRepository().InsertAsync("Anadolu Tohum", "Tohum", true, null, null, null, null);
@@ -138,6 +141,7 @@ public class ProductionTests
     [AvaloniaFact]
     public async Task ReadySeedlingPurchases_SaveListed_AndBatchMustExist()
     {
+        TestUi.CloseAll();
         TestSetup.FreshDataFolder();
         var batchId = await AddBatchAsync("2025-BIBE-001", "Biber");
         var goneId = await AddBatchAsync("2025-PATL-001", "Patlıcan");
@@ -167,13 +171,16 @@ public class ProductionTests
     private static (ProductionPlanningModuleView View, Window Host) OpenPlanning()
     {
         var view = new ProductionPlanningModuleView(new AuthenticatedUser(1, "Ayşe Kaya", "ayse", UserRole.Yonetici, null));
-        return (view, TestUi.Host(view));
+        var host = TestUi.Host(view);
+        host.Height = 2400;
+        return (view, host);
     }
 
     private static void FillItem(Control view, string crop, string quantity, string sowing, string harvest, int areaIndex)
     {
         view.FindControl<TextBox>("CropNameBox")!.Text = crop;
         view.FindControl<TextBox>("PlannedQuantityBox")!.Text = quantity;
+        view.FindControl<TextBox>("UnitBox")!.Text = "adet";
         view.FindControl<TextBox>("PlannedSowingDateBox")!.Text = sowing;
         view.FindControl<TextBox>("PlannedHarvestDateBox")!.Text = harvest;
         view.FindControl<ComboBox>("PlanAreaBox")!.SelectedIndex = areaIndex;
@@ -184,6 +191,7 @@ public class ProductionTests
     [AvaloniaFact]
     public async Task Planning_PlanAndItems_StatusOverlapWarning_Delete()
     {
+        TestUi.CloseAll();
         TestSetup.FreshDataFolder();
         await new AreasRepository().InsertAsync("Sera 1", "Sera", null, 500, null);
         var (view, host) = OpenPlanning();
@@ -231,6 +239,7 @@ public class ProductionTests
     [AvaloniaFact]
     public async Task Planning_CreateProductionEvent_LinksEventToItem()
     {
+        TestUi.CloseAll();
         TestSetup.FreshDataFolder();
         var (view, host) = OpenPlanning();
         Assert.True(await TestUi.WaitUntil(() => !string.IsNullOrEmpty(view.FindControl<TextBox>("PlanNoBox")!.Text)));

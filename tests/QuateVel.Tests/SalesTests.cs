@@ -62,7 +62,7 @@ public class SalesTests
             Assert.Equal("Bu partinin seçili depoda yeterli stoğu yok.", await SaveAsync(view, host, 150, Shipped));
 
             view.FindControl<TextBox>("AmountBox")!.Text = "80";
-            Assert.Equal("1000", view.FindControl<TextBox>("TotalAmountBox")!.Text);
+            Assert.True(await TestUi.WaitUntil(() => view.FindControl<TextBox>("TotalAmountBox")!.Text == "1000"));
             Assert.Equal("Kayıt başarılı.", await SaveAsync(view, host, 80, Shipped));
             var sale = SelectOnlySale(view);
             Assert.Equal(1000, sale.ToplamTutar);

@@ -193,12 +193,18 @@ public class StartupTests
         });
     }
 
-    [AvaloniaFact]
-    public async Task The_theme_button_cycles_dark_brown_amber_and_light()
+    private static MainWindow ShowMainWindow()
     {
         TestSetup.FreshDataFolder();
         var main = new MainWindow(new AuthenticatedUser(1, "Ayşe Kaya", "ayse", UserRole.Yonetici, null));
         main.Show();
+        return main;
+    }
+
+    [AvaloniaFact]
+    public async Task The_theme_button_cycles_dark_brown_amber_and_light()
+    {
+        var main = ShowMainWindow();
         try
         {
             var app = Application.Current!;
@@ -221,6 +227,27 @@ public class StartupTests
         {
             main.Close();
             Application.Current!.RequestedThemeVariant = ThemeVariant.Light;
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_calendar_button_opens_one_calendar_window()
+    {
+        TestUi.CloseAll();
+        var main = ShowMainWindow();
+        try
+        {
+            var calendarButton = main.GetLogicalDescendants().OfType<Button>()
+                .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Takvim"));
+            TestUi.Click(calendarButton);
+            Assert.True(await TestUi.WaitUntil(() => TestUi.Dialogs(main).Any(w => w is QuateVel.App.Tools.QuateVelCalendarWindow)));
+            TestUi.Click(calendarButton);
+            await TestUi.WaitUntil(() => false, 300);
+            Assert.Single(TestUi.Dialogs(main));
+        }
+        finally
+        {
+            TestUi.CloseAll();
         }
     }
 

@@ -96,8 +96,8 @@ public class StockAndHealthTests
 
             TestUi.Click(view, "Pasifleştir");
             Assert.NotNull(await TestUi.AnswerAsync(host, "Devam Et"));
-            Assert.True(await TestUi.WaitUntil(() => Items<StockItemManagementRow>(items).SingleOrDefault()?.Active == 0));
-            Assert.Equal("Aktif Et", view.FindControl<Button>("ToggleItemActiveButton")!.Content);
+            Assert.True(await TestUi.WaitUntil(() => Equals(view.FindControl<Button>("ToggleItemActiveButton")!.Content, "Aktif Et")));
+            Assert.Equal(0, Items<StockItemManagementRow>(items).Single().Active);
             Assert.Empty(await repo.GetItemsAsync());
         }
         finally { TestUi.CloseAll(); }
@@ -135,7 +135,7 @@ public class StockAndHealthTests
         try
         {
             view.FindControl<TextBox>("ExpiryDateBox")!.Text = DateTime.Today.AddDays(5).ToString("dd.MM.yyyy", Tr);
-            Assert.Equal("5", view.FindControl<TextBox>("RemainingDaysBox")!.Text);
+            Assert.True(await TestUi.WaitUntil(() => view.FindControl<TextBox>("RemainingDaysBox")!.Text == "5"));
             Assert.Equal("Kritik", view.FindControl<TextBox>("LotStatusBox")!.Text);
 
             Assert.Equal("Lot kaydı başarıyla kaydedildi.", await SaveLotAsync(view, host, "BA-01", 5));
@@ -209,7 +209,7 @@ public class StockAndHealthTests
             view.FindControl<TextBox>("UsedAmountBox")!.Text = "1,5";
             view.FindControl<TextBox>("ApplicationDateBox")!.Text = "01.03.2026";
             view.FindControl<TextBox>("QuarantineDaysBox")!.Text = "7";
-            Assert.Equal("08.03.2026", view.FindControl<TextBox>("SafeHarvestDateBox")!.Text);
+            Assert.True(await TestUi.WaitUntil(() => view.FindControl<TextBox>("SafeHarvestDateBox")!.Text == "08.03.2026"));
 
             Assert.Equal("Kayıt başarıyla eklendi ve listede gösterildi.", await ClickAsync(view, host, "Kaydet"));
 

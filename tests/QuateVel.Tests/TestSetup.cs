@@ -13,7 +13,8 @@ public static class TestSetup
     internal static void PointLanDiscoveryAtThisMachine() => Environment.SetEnvironmentVariable("QUATEVEL_LAN_DISCOVERY_ADDRESS", "127.0.0.1");
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<QuateVel.App.App>()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+        .With<Avalonia.Controls.Platform.IStorageProviderFactory>(SaveDialogAnswer.Instance);
 
     /// <summary>Points LocalApplicationData at a new empty folder and creates the schema there.</summary>
     public static string FreshDataFolder(bool initialize = true)

@@ -49,7 +49,7 @@ public static class TestUi
         Opened.Where(w => w.IsVisible && !hosts.Contains(w)).ToList();
 
     public static string TextOf(Window window) =>
-        string.Join("\n", window.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        string.Join("\n", window.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.FindLogicalAncestorOfType<Button>() is null).Select(t => t.Text));
 
     /// <summary>Waits for a dialog besides the hosts, returns its text and closes it.</summary>
     public static async Task<string?> TakeMessageAsync(Window host, int timeoutMs = 10000)
@@ -77,5 +77,64 @@ public static class TestUi
     {
         foreach (var w in Opened.ToList()) w.Close();
         Dispatcher.UIThread.RunJobs();
+    }
+}
+
+/// <summary>
+/// Answers the host's save dialog (TopLevel.StorageProvider): registered in TestSetup through AppBuilder.With.
+/// Avalonia's storage interfaces are not implementable in user code, so a DispatchProxy stands in for them.
+/// </summary>
+public sealed class SaveDialogAnswer : Avalonia.Controls.Platform.IStorageProviderFactory
+{
+    public static SaveDialogAnswer Instance { get; } = new();
+
+    private string? _path;
+
+    /// <summary>The options of the last save dialog asked for, or null.</summary>
+    public Avalonia.Platform.Storage.FilePickerSaveOptions? Options { get; private set; }
+
+    /// <summary>From now on the save dialog answers this path (null: the user cancels).</summary>
+    public static SaveDialogAnswer Answer(string? path)
+    {
+        Instance._path = path;
+        Instance.Options = null;
+        return Instance;
+    }
+
+    public Avalonia.Platform.Storage.IStorageProvider CreateProvider(TopLevel topLevel) =>
+        Answering.Create<Avalonia.Platform.Storage.IStorageProvider>((method, args) => method.Name switch
+        {
+            "SaveFilePickerAsync" => SaveFilePicker((Avalonia.Platform.Storage.FilePickerSaveOptions)args![0]!),
+            "get_CanSave" => true,
+            _ => throw new NotSupportedException(method.Name)
+        });
+
+    private Task<Avalonia.Platform.Storage.IStorageFile?> SaveFilePicker(Avalonia.Platform.Storage.FilePickerSaveOptions options)
+    {
+        Options = options;
+        var path = _path;
+        return Task.FromResult(path is null ? null : Answering.Create<Avalonia.Platform.Storage.IStorageFile>((method, _) => method.Name switch
+        {
+            "get_Name" => Path.GetFileName(path),
+            "get_Path" => new Uri(path),
+            "OpenWriteAsync" => Task.FromResult<Stream>(File.Create(path)),
+            "OpenReadAsync" => Task.FromResult<Stream>(File.OpenRead(path)),
+            "Dispose" => null,
+            _ => throw new NotSupportedException(method.Name)
+        }));
+    }
+
+    public class Answering : System.Reflection.DispatchProxy
+    {
+        private Func<System.Reflection.MethodInfo, object?[]?, object?> _handler = null!;
+
+        public static T Create<T>(Func<System.Reflection.MethodInfo, object?[]?, object?> handler)
+        {
+            var proxy = Create<T, Answering>();
+            ((Answering)(object)proxy!)._handler = handler;
+            return proxy;
+        }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) => _handler(method!, args);
     }
 }

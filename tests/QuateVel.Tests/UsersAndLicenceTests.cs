@@ -5,6 +5,8 @@ using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using QuateVel.App;
 using QuateVel.App.Modules;
 using QuateVel.App.Services;
@@ -128,10 +130,14 @@ public class UsersAndLicenceTests
     public async Task Hesabim_changes_the_name_and_the_new_password_signs_in()
     {
         var admin = await FreshWithAdminAsync();
-        var window = new AccountSettingsWindow(admin);
-        window.Show();
+        var main = new MainWindow(admin);
+        main.Show();
         try
         {
+            var userMenu = (Flyout)main.GetLogicalDescendants().OfType<Button>().Single(b => b.Flyout is not null).Flyout!;
+            TestUi.Click((Control)userMenu.Content!, "Hesabım");
+            Assert.True(await TestUi.WaitUntil(() => TestUi.Dialogs(main).OfType<AccountSettingsWindow>().Any()));
+            var window = TestUi.Dialogs(main).OfType<AccountSettingsWindow>().Single();
             window.FindControl<TextBox>("FullNameTextBox")!.Text = "Ayşe Demir";
             window.FindControl<TextBox>("PasswordTextBox")!.Text = "yeni456";
             window.FindControl<TextBox>("PasswordAgainTextBox")!.Text = "yeni45";
@@ -142,8 +148,8 @@ public class UsersAndLicenceTests
 
             window.FindControl<TextBox>("PasswordAgainTextBox")!.Text = "yeni456";
             TestUi.Click(window, "Kaydet");
-            Assert.True(await TestUi.WaitUntil(() => window.UpdatedUser is not null));
-            Assert.Equal("Ayşe Demir", window.UpdatedUser!.AdSoyad);
+            var header = main.FindControl<TextBlock>("CurrentUserText")!;
+            Assert.True(await TestUi.WaitUntil(() => header.Text == "Ayşe Demir"));
 
             var auth = new AuthService();
             Assert.False((await auth.SignInAsync("ayse", "eski123")).Success);
@@ -230,6 +236,7 @@ public class UsersAndLicenceTests
             Assert.Equal(MachineIdentityService.GetMachineId(), view.FindControl<TextBox>("MachineIdTextBox")!.Text);
             Assert.Equal("1/1", view.FindControl<TextBlock>("ActiveUserCountTextBlock")!.Text);
             Assert.False(view.FindControl<Button>("RemoveDeviceButton")!.IsVisible);
+            Assert.NotEmpty(view.FindControl<DataGrid>("DevicesGrid")!.GetVisualChildren());
         }
         finally { TestUi.CloseAll(); }
     }

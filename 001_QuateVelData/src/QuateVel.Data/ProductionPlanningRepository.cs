@@ -101,7 +101,7 @@ FOREIGN KEY (RelatedOperationId) REFERENCES UretimOlaylari(Id)");
     p.CreatedAtUtc,
     p.UpdatedAtUtc,
     COUNT(i.Id) AS ItemCount,
-    COALESCE(SUM(i.PlannedQuantity), 0) AS TotalPlannedQuantity,
+    COALESCE(SUM(i.PlannedQuantity), 0.0) AS TotalPlannedQuantity,
     SUM(
         CASE
             WHEN i.Status NOT IN ('Completed', 'Cancelled')

@@ -67,8 +67,8 @@ public partial class StockItemsModuleView : UserControl
 
     private async Task LoadLookupsAsync()
     {
-        _itemRows = (await _stockItemsRepository.GetManagementItemsAsync(includeInactive: true)).ToList();
-        _itemOptions = _itemRows
+        var itemRows = (await _stockItemsRepository.GetManagementItemsAsync(includeInactive: true)).ToList();
+        _itemOptions = itemRows
             .Select(x => new ItemOption(x.Id, x.Name, x.Unit, x.Active == 1))
             .ToList();
 

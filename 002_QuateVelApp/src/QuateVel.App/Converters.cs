@@ -39,7 +39,7 @@ public sealed class NumberDisplayConverter : IValueConverter
 {
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        var digits = parameter as int? ?? NumberPrecision.DecimalDigits;
+        var digits = parameter as int? ?? (int.TryParse(parameter as string, out var given) ? given : NumberPrecision.DecimalDigits);
         return value switch
         {
             decimal decimalValue => decimalValue.ToString($"F{digits}", culture),

@@ -4,26 +4,27 @@ namespace QuateVel.App.Services;
 
 public sealed class SessionService
 {
-    private readonly string _filePath;
-
-    public SessionService()
+    private static string FilePath
     {
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var folder = Path.Combine(appData, "QUATEVEL");
-        Directory.CreateDirectory(folder);
-        _filePath = Path.Combine(folder, "session.json");
+        get
+        {
+            var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var folder = Path.Combine(appData, "QUATEVEL");
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, "session.json");
+        }
     }
 
     public async Task<RememberedSession?> GetRememberedSessionAsync()
     {
         try
         {
-            if (!File.Exists(_filePath))
+            if (!File.Exists(FilePath))
             {
                 return null;
             }
 
-            var json = await File.ReadAllTextAsync(_filePath);
+            var json = await File.ReadAllTextAsync(FilePath);
             return string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<RememberedSession>(json);
         }
         catch
@@ -35,14 +36,14 @@ public sealed class SessionService
     public async Task SetRememberedUserAsync(AuthenticatedUser user)
     {
         var json = JsonSerializer.Serialize(new RememberedSession(user.Id, user.KullaniciAdi), new JsonSerializerOptions { WriteIndented = true });
-        await File.WriteAllTextAsync(_filePath, json);
+        await File.WriteAllTextAsync(FilePath, json);
     }
 
     public Task ClearRememberedUserAsync()
     {
-        if (File.Exists(_filePath))
+        if (File.Exists(FilePath))
         {
-            File.Delete(_filePath);
+            File.Delete(FilePath);
         }
 
         return Task.CompletedTask;
