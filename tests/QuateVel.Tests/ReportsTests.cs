@@ -42,7 +42,7 @@ public class ReportsTests
     {
         var today = DateTime.Today;
         var now = DateTime.Now.ToString("s");
-        Exec("INSERT INTO Musteriler (FirmaAdi, OlusturmaTarihi) VALUES ('Yeşil Bahçe', @now)", new { now });
+        Exec("INSERT INTO Musteriler (FirmaAdi, OlusturmaTarihi) VALUES ('Yeşil Bahçe', @now), ('Mavi Fidan', @now)", new { now });
         Exec("INSERT INTO UretimPartileri (PartiNo, BaslangicTarihi, UrunAdi, KaynakTuru, Durum, OlusturmaTarihi) VALUES ('P-001', @d, 'Domates', 'Tohum', 'Aktif', @now)", new { d = Iso(today), now });
         Exec(@"INSERT INTO ProductionPlans (PlanNo, Name, StartDate, Status, CreatedAtUtc) VALUES
                ('PL-1', 'Bahar', @d, 'Active', @now), ('PL-2', 'Yaz', @d, 'Active', @now), ('PL-3', 'Kış', @d, 'Completed', @now)", new { d = Iso(today), now });
@@ -59,7 +59,8 @@ public class ReportsTests
                (1, 'L-1', 3, 'kg', @soon, @now), (1, 'L-2', 50, 'kg', NULL, @now)", new { soon = Iso(today.AddDays(10)), now });
         Exec("INSERT INTO Depolar (Ad, Tur, OlusturmaTarihi) VALUES ('Ana Depo', 'Soğuk', @now)", new { now });
         Exec(@"INSERT INTO Satislar (PartiId, MusteriId, DepoId, SatisNo, Tarih, Miktar, Birim, ToplamTutar, ParaBirimi, SatisDurumu, AktifMi) VALUES
-               (1, 1, 1, 'S-1', @d, 10, 'Adet', 1500, 'TRY', 'Hazırlanıyor', 1)", new { d = Iso(today) });
+               (1, 1, 1, 'S-1', @d, 10, 'Adet', 1500, 'TRY', 'Hazırlanıyor', 1),
+               (1, 2, 1, 'S-2', @d, 5, 'Adet', NULL, 'TRY', 'Tamamlandı', 1)", new { d = Iso(today) });
     }
 
     [AvaloniaFact]
@@ -146,6 +147,31 @@ public class ReportsTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task ControlPanel_RefreshAfterDataArrivesOnAnEmptyDatabase()
+    {
+        TestSetup.FreshDataFolder();
+        var view = new ControlPanelModuleView(Admin);
+        var host = TestUi.Host(view);
+        try
+        {
+            Assert.True(await TestUi.WaitUntil(() => view.FindControl<TextBlock>("CostComparisonEmptyText")!.IsVisible));
+            Assert.Equal("0", Text(view, "ActivePlanCountText"));
+            Assert.True(view.FindControl<TextBlock>("SalesEmptyText")!.IsVisible);
+
+            SeedControlPanel();
+            TestUi.Click(view, "Yenile");
+            Assert.True(await TestUi.WaitUntil(() => Text(view, "ActivePlanCountText") == "2"), await TestUi.TakeMessageAsync(host, 500));
+            Assert.Equal("%25", Text(view, "CompletionRateText"));
+            Assert.False(view.FindControl<TextBlock>("CostComparisonEmptyText")!.IsVisible);
+            Assert.Equal("1.500 TL", Text(view, "SalesCurrentMonthValueText"));
+        }
+        finally
+        {
+            TestUi.CloseAll();
+        }
+    }
+
     private static void SeedCustomers(int count)
     {
         for (var i = 1; i <= count; i++)
@@ -210,6 +236,34 @@ public class ReportsTests
             Assert.Contains($"Sayfa {pages.Count} / {pages.Count}", pages[^1]);
             var all = string.Join(" ", pages);
             Assert.All(Enumerable.Range(1, 30), i => Assert.Contains($"Firma {i:00} Kişi {i:00}", all));
+        }
+        finally
+        {
+            TestUi.CloseAll();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task ModuleList_PrintWritesATemporaryPdfOfTheRows()
+    {
+        TestSetup.FreshDataFolder();
+        SeedCustomers(2);
+        var printDir = Path.Combine(Path.GetTempPath(), "QUATEVEL", "Print");
+        var before = Directory.Exists(printDir) ? Directory.GetFiles(printDir).ToHashSet() : [];
+        var view = new CustomersModuleView();
+        var host = TestUi.Host(view);
+        try
+        {
+            Assert.True(await TestUi.WaitUntil(() => view.FindControl<ListBox>("CustomersListBox")!.ItemCount == 2));
+            TestUi.Click(view.GetLogicalDescendants().OfType<ReportActionsPanel>().Single(), "Yazdır");
+            await TestUi.TakeMessageAsync(host);
+
+            var printed = Assert.Single(Directory.GetFiles(printDir, "musteriler-*.pdf").Where(f => !before.Contains(f)));
+            using var pdf = PdfDocument.Open(printed);
+            var text = string.Join(" ", pdf.GetPage(1).GetWords().Select(w => w.Text));
+            Assert.Contains("MÜŞTERİLER RAPORU", text);
+            Assert.Contains("Firma 01 Kişi 01", text);
+            Assert.Contains("Firma 02 Kişi 02", text);
         }
         finally
         {

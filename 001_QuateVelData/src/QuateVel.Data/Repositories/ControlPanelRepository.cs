@@ -121,15 +121,15 @@ WHERE AktifMi = 1
         await using var con = Open();
         return await con.QuerySingleAsync<ControlPanelPlanProgressRow>(
             @"SELECT
-    COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN PlannedQuantity ELSE 0.0 END), 0.0) AS PlannedQuantity,
-    COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN IFNULL(ActualQuantity, 0.0) ELSE 0.0 END), 0.0) AS ActualQuantity,
+    COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN PlannedQuantity ELSE 0 END), 0) AS PlannedQuantity,
+    COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN IFNULL(ActualQuantity, 0) ELSE 0 END), 0) AS ActualQuantity,
     CASE
-        WHEN COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN PlannedQuantity ELSE 0.0 END), 0.0) <= 0 THEN 0.0
+        WHEN COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN PlannedQuantity ELSE 0 END), 0) <= 0 THEN 0
         ELSE ROUND(
             (
-                COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN IFNULL(ActualQuantity, 0.0) ELSE 0.0 END), 0.0)
+                COALESCE(SUM(CASE WHEN Status <> 'Cancelled' THEN IFNULL(ActualQuantity, 0) ELSE 0 END), 0)
                 /
-                SUM(CASE WHEN Status <> 'Cancelled' THEN PlannedQuantity ELSE 0.0 END)
+                SUM(CASE WHEN Status <> 'Cancelled' THEN PlannedQuantity ELSE 0 END)
             ) * 100.0,
             1
         )
@@ -310,7 +310,7 @@ LIMIT 8;");
         var rows = await con.QueryAsync<ControlPanelCostByTypeRow>(
             @"SELECT
     IFNULL(OlayTuru, '') AS EventType,
-    COALESCE(SUM(IFNULL(Maliyet, 0.0)), 0.0) AS TotalCost
+    COALESCE(SUM(IFNULL(Maliyet, 0)), 0) AS TotalCost
 FROM UretimOlaylari
 WHERE AktifMi = 1
   AND IFNULL(Maliyet, 0) > 0
@@ -348,10 +348,10 @@ LIMIT 6;",
                     ELSE Tarih
                 END
             ) BETWEEN @CurrentStart AND @CurrentEnd
-            THEN IFNULL(Maliyet, 0.0)
-            ELSE 0.0
+            THEN IFNULL(Maliyet, 0)
+            ELSE 0
         END
-    ), 0.0) AS CurrentTotalCost,
+    ), 0) AS CurrentTotalCost,
     COALESCE(SUM(
         CASE
             WHEN date(
@@ -360,10 +360,10 @@ LIMIT 6;",
                     ELSE Tarih
                 END
             ) BETWEEN @PreviousStart AND @PreviousEnd
-            THEN IFNULL(Maliyet, 0.0)
-            ELSE 0.0
+            THEN IFNULL(Maliyet, 0)
+            ELSE 0
         END
-    ), 0.0) AS PreviousTotalCost
+    ), 0) AS PreviousTotalCost
 FROM UretimOlaylari
 WHERE AktifMi = 1;",
             new
@@ -443,10 +443,10 @@ LIMIT 5;",
                     ELSE s.Tarih
                 END
             ) BETWEEN @CurrentMonthStart AND @CurrentMonthEnd
-            THEN IFNULL(s.ToplamTutar, 0.0)
-            ELSE 0.0
+            THEN IFNULL(s.ToplamTutar, 0)
+            ELSE 0
         END
-    ), 0.0) AS CurrentMonthTotal,
+    ), 0) AS CurrentMonthTotal,
     COALESCE(SUM(
         CASE
             WHEN date(
@@ -455,10 +455,10 @@ LIMIT 5;",
                     ELSE s.Tarih
                 END
             ) BETWEEN @PreviousMonthStart AND @PreviousMonthEnd
-            THEN IFNULL(s.ToplamTutar, 0.0)
-            ELSE 0.0
+            THEN IFNULL(s.ToplamTutar, 0)
+            ELSE 0
         END
-    ), 0.0) AS PreviousMonthTotal,
+    ), 0) AS PreviousMonthTotal,
     COALESCE(SUM(
         CASE
             WHEN date(
@@ -467,10 +467,10 @@ LIMIT 5;",
                     ELSE s.Tarih
                 END
             ) BETWEEN @CurrentYearStart AND @CurrentYearEnd
-            THEN IFNULL(s.ToplamTutar, 0.0)
-            ELSE 0.0
+            THEN IFNULL(s.ToplamTutar, 0)
+            ELSE 0
         END
-    ), 0.0) AS CurrentYearTotal,
+    ), 0) AS CurrentYearTotal,
     COALESCE(SUM(
         CASE
             WHEN date(
@@ -479,10 +479,10 @@ LIMIT 5;",
                     ELSE s.Tarih
                 END
             ) BETWEEN @PreviousYearStart AND @PreviousYearSamePeriodEnd
-            THEN IFNULL(s.ToplamTutar, 0.0)
-            ELSE 0.0
+            THEN IFNULL(s.ToplamTutar, 0)
+            ELSE 0
         END
-    ), 0.0) AS PreviousYearSamePeriodTotal
+    ), 0) AS PreviousYearSamePeriodTotal
 FROM Satislar s
 WHERE s.AktifMi = 1
   AND IFNULL(s.ParaBirimi, '') = @Currency
