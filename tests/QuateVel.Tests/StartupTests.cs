@@ -252,10 +252,15 @@ public class StartupTests
     }
 
     [AvaloniaFact]
-    public void Yes_no_columns_read_the_stored_1_and_0()
+    public void Yes_no_and_number_columns_read_what_the_rows_and_the_xaml_give()
     {
+        var culture = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
         var converter = (IValueConverter)Application.Current!.FindResource("BooleanYesNoConverter")!;
-        Assert.Equal("Evet", converter.Convert(1L, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
-        Assert.Equal("Hayır", converter.Convert(0L, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
+        Assert.Equal("Evet", converter.Convert(1L, typeof(string), null, culture));
+        Assert.Equal("Hayır", converter.Convert(0L, typeof(string), null, culture));
+
+        var number = (IValueConverter)Application.Current!.FindResource("NumberDisplayConverter")!;
+        Assert.Equal("12", number.Convert(12d, typeof(string), "0", culture));
+        Assert.Equal("12,50", number.Convert(12.5d, typeof(string), "2", culture));
     }
 }
