@@ -155,9 +155,9 @@ public class ReportsTests
         var host = TestUi.Host(view);
         try
         {
-            Assert.True(await TestUi.WaitUntil(() => view.FindControl<TextBlock>("CostComparisonEmptyText")!.IsVisible));
+            Assert.True(await TestUi.WaitUntil(() => view.FindControl<TextBlock>("SalesEmptyText")!.IsVisible));
+            Assert.True(view.FindControl<TextBlock>("CostComparisonEmptyText")!.IsVisible);
             Assert.Equal("0", Text(view, "ActivePlanCountText"));
-            Assert.True(view.FindControl<TextBlock>("SalesEmptyText")!.IsVisible);
 
             SeedControlPanel();
             TestUi.Click(view, "Yenile");
