@@ -18,7 +18,7 @@ public class DepotMovementsTests
     {
         TestSetup.FreshDataFolder();
         long depotA;
-        using (var con = new SqliteConnection(DbPaths.GetConnectionString()))
+        using (var con = TestSetup.Db())
         {
             var now = DateTime.UtcNow.ToString("O");
             con.Execute("INSERT INTO UretimPartileri (PartiNo, BaslangicTarihi, UrunAdi, KaynakTuru, Durum, OlusturmaTarihi) VALUES ('P-001', '2026-01-01', 'Domates', 'Tohum', @batchStatus, @now)", new { now, batchStatus });
@@ -85,7 +85,7 @@ public class DepotMovementsTests
 
             Assert.Equal("Depodan cikis/transfer icin yeterli stok yok.", await SaveAsync(view, host, Out, 80));
             Assert.Equal("Depodan cikis/transfer icin yeterli stok yok.", await SaveAsync(view, host, Transfer, 71, source: 1, target: 2));
-            using var con = new SqliteConnection(DbPaths.GetConnectionString());
+            using var con = TestSetup.Db();
             Assert.Equal(2, con.ExecuteScalar<long>("SELECT COUNT(*) FROM DepoHareketleri"));
         }
         finally { TestUi.CloseAll(); }

@@ -9,16 +9,9 @@ namespace QuateVel.Tests;
 
 public class LibraryTests
 {
-    private static SqliteConnection Open()
-    {
-        var con = new SqliteConnection(DbPaths.GetConnectionString());
-        con.Open();
-        return con;
-    }
-
     private static string Schema()
     {
-        using var con = Open();
+        using var con = TestSetup.Db();
         return string.Join("\n", con.Query<string>("SELECT type || ' ' || name || ' ' || IFNULL(sql, '') FROM sqlite_master ORDER BY type, name"));
     }
 
@@ -38,12 +31,12 @@ public class LibraryTests
     public void DbInit_rebuilds_a_legacy_depot_movements_table_and_sales_keep_their_foreign_key()
     {
         TestSetup.FreshDataFolder(initialize: false);
-        using (var con = Open())
+        using (var con = TestSetup.Db())
             con.Execute("CREATE TABLE DepoHareketleri (Id INTEGER PRIMARY KEY AUTOINCREMENT, PartiId INTEGER NOT NULL, DepoId INTEGER NOT NULL, Miktar REAL NOT NULL, Birim TEXT NOT NULL);");
 
         DbInit.Initialize();
 
-        using var check = Open();
+        using var check = TestSetup.Db();
         Assert.Equal(0, check.QuerySingle<long>("SELECT \"notnull\" FROM pragma_table_info('DepoHareketleri') WHERE name = 'PartiId'"));
         Assert.DoesNotContain("_Legacy", check.QuerySingle<string>("SELECT sql FROM sqlite_master WHERE name = 'Satislar'"));
         Assert.Equal(0, check.QuerySingle<long>("SELECT COUNT(*) FROM sqlite_master WHERE name = 'DepoHareketleri_Legacy'"));

@@ -16,13 +16,6 @@ namespace QuateVel.Tests;
 
 public class ProductionEventsTests
 {
-    private static SqliteConnection Db()
-    {
-        var con = new SqliteConnection(DbPaths.GetConnectionString());
-        con.Open();
-        return con;
-    }
-
     private static Task<long> AddBatchAsync(string partyNo, string status = "Aktif") =>
         new ProductionBatchesRepository().InsertAsync(partyNo, "01.03.2025", "Domates", null, "Tohum", null, status, 500, "Adet", null);
 
@@ -35,7 +28,7 @@ public class ProductionEventsTests
     {
         TestUi.CloseAll();
         long? userId;
-        using (var con = Db())
+        using (var con = TestSetup.Db())
             userId = con.ExecuteScalar<long?>("SELECT Id FROM Kullanicilar WHERE KullaniciAdi = 'test'");
         userId ??= await new UsersRepository().InsertAsync("Test Kullanıcı", "test", "-", UserRole.Yonetici, true);
         var view = new ProductionEventsModuleView(new AuthenticatedUser(userId.Value, "Test Kullanıcı", "test", UserRole.Yonetici, null));
@@ -92,7 +85,7 @@ public class ProductionEventsTests
         await SelectRowAsync(view, "10.04.2025");
         TestUi.Click(view, "Sil");
         Assert.True(await TestUi.WaitUntil(() => Rows(view).Count == 0));
-        using var con = Db();
+        using var con = TestSetup.Db();
         Assert.Equal(0L, con.ExecuteScalar<long>("SELECT AktifMi FROM UretimOlaylari WHERE Id = @Id", new { row.Id }));
         TestUi.CloseAll();
     }
@@ -172,7 +165,7 @@ public class ProductionEventsTests
         var movement = await depots.GetMovementBySourceAsync("ProductionEvents", row.Id);
         Assert.NotNull(movement);
         Assert.Equal(8d, await depots.GetAvailableStockLotQuantityAsync(lotId));
-        using (var con = Db())
+        using (var con = TestSetup.Db())
         {
             var health = con.QuerySingle<(string Product, string? Target, string? Safe, long Active)>(
                 "SELECT KullanilanUrunAdi, ZararliVeyaHastalikAdi, GuvenliHasatTarihi, AktifMi FROM BitkiKorumaUygulamalari WHERE KaynakUretimOlayiId = @Id", new { row.Id });
@@ -184,7 +177,7 @@ public class ProductionEventsTests
         TestUi.Click(view, "Sil");
         Assert.True(await TestUi.WaitUntil(() => Rows(view).Count == 0));
         Assert.Equal(10d, await depots.GetAvailableStockLotQuantityAsync(lotId));
-        using (var con = Db())
+        using (var con = TestSetup.Db())
         {
             Assert.Equal(1L, con.ExecuteScalar<long>("SELECT IptalEdildi FROM DepoHareketleri WHERE Id = @Id", new { movement!.Id }));
             Assert.Equal(0L, con.ExecuteScalar<long>("SELECT AktifMi FROM BitkiKorumaUygulamalari WHERE KaynakUretimOlayiId = @Id", new { row.Id }));
@@ -211,13 +204,13 @@ public class ProductionEventsTests
         Fill(view, ("DateBox", "10.04.2025"), ("AmountBox", "100"), ("UnitBox", "adet"), ("BiologicalTargetBox", "Kırmızı örümcek"));
         Assert.Equal("Kayıt başarılı. Seçilen biyolojik ajan lotu stokta tükendi.", await SaveAsync(view, host));
         var row = Assert.Single(Rows(view));
-        using (var con = Db())
+        using (var con = TestSetup.Db())
             Assert.Equal(0d, con.ExecuteScalar<double>("SELECT Miktar FROM BiyolojikAjanPartileri WHERE Id = @lotId", new { lotId }));
 
         await SelectRowAsync(view, "10.04.2025");
         TestUi.Click(view, "Sil");
         Assert.True(await TestUi.WaitUntil(() => Rows(view).Count == 0));
-        using (var con = Db())
+        using (var con = TestSetup.Db())
         {
             Assert.Equal(100d, con.ExecuteScalar<double>("SELECT Miktar FROM BiyolojikAjanPartileri WHERE Id = @lotId", new { lotId }));
             Assert.Equal(0L, con.ExecuteScalar<long>("SELECT AktifMi FROM BiyolojikAjanKullanimlari WHERE UretimOlayiId = @Id", new { row.Id }));

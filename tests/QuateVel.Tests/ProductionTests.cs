@@ -14,13 +14,6 @@ namespace QuateVel.Tests;
 
 public class ProductionTests
 {
-    private static SqliteConnection Db()
-    {
-        var con = new SqliteConnection(DbPaths.GetConnectionString());
-        con.Open();
-        return con;
-    }
-
     private static List<T> Items<T>(ListBox list) => (list.ItemsSource as IEnumerable<T>)?.ToList() ?? [];
 
     private static async Task<string?> ClickAsync(Control view, Window host, string button)
@@ -80,7 +73,7 @@ public class ProductionTests
         list.SelectedItem = Items<ProductionBatchRow>(list)[0];
         TestUi.Click(view, "Sil");
         Assert.True(await TestUi.WaitUntil(() => Items<ProductionBatchRow>(list).Count == 0));
-        using var con = Db();
+        using var con = TestSetup.Db();
         Assert.Equal(new[] { "Biber" }, con.Query<string>("SELECT UrunAdi FROM UretimPartileri").ToArray());
         host.Close();
     }
@@ -104,7 +97,7 @@ public class ProductionTests
         Assert.StartsWith("Hata:", message);
         Assert.Contains("FOREIGN KEY", message);
         Assert.True(host.IsVisible);
-        using var con = Db();
+        using var con = TestSetup.Db();
         Assert.Equal(1, con.ExecuteScalar<long>("SELECT COUNT(*) FROM UretimPartileri"));
         host.Close();
     }
@@ -153,7 +146,7 @@ public class ProductionTests
         var batchBox = view.FindControl<ComboBox>("BatchBox")!;
         Assert.True(await TestUi.WaitUntil(() => batchBox.ItemCount == 2 && view.FindControl<ComboBox>("SupplierBox")!.SelectedItem != null));
 
-        using (var con = Db()) con.Execute("DELETE FROM UretimPartileri WHERE Id = @goneId", new { goneId });
+        using (var con = TestSetup.Db()) con.Execute("DELETE FROM UretimPartileri WHERE Id = @goneId", new { goneId });
         batchBox.SelectedIndex = 0;
         view.FindControl<TextBox>("QuantityBox")!.Text = "800";
         Assert.Equal("Hata: Geçerli bir üretim partisi seçin.", await ClickAsync(view, host, "Kaydet"));
@@ -163,7 +156,7 @@ public class ProductionTests
         Assert.Equal("Kayıt başarılı.", await ClickAsync(view, host, "Kaydet"));
         var row = Assert.Single(Items<ReadySeedlingPurchaseRow>(list));
         Assert.Equal(("Fide A.Ş.", batchId, "2025-BIBE-001 | Biber | Alan yok", 800d), (row.TedarikciAd, row.PartiId, row.PartiEtiketi, row.Miktar));
-        using var check = Db();
+        using var check = TestSetup.Db();
         Assert.Equal(1, check.ExecuteScalar<long>("SELECT COUNT(*) FROM HazirFideAlimlari"));
         host.Close();
     }
@@ -225,13 +218,13 @@ public class ProductionTests
         Assert.Equal("Plan aktifleştirildi.", await ClickAsync(view, host, "Planı Aktifleştir"));
         Assert.Equal("1", view.FindControl<TextBlock>("ActivePlansSummaryText")!.Text);
         Assert.Equal("Plan tamamlandı olarak işaretlendi.", await ClickAsync(view, host, "Tamamlandı İşaretle"));
-        using (var con = Db())
+        using (var con = TestSetup.Db())
             Assert.Equal("Completed", con.ExecuteScalar<string>("SELECT Status FROM ProductionPlans"));
 
         TestUi.Click(view, "Planı Sil");
         Assert.Contains($"PLAN-{year}-0001", await TestUi.AnswerAsync(host, "Devam Et"));
         Assert.Equal("Plan silindi.", await TestUi.TakeMessageAsync(host));
-        using var check = Db();
+        using var check = TestSetup.Db();
         Assert.Equal(0, check.ExecuteScalar<long>("SELECT (SELECT COUNT(*) FROM ProductionPlans) + (SELECT COUNT(*) FROM ProductionPlanItems)"));
         host.Close();
     }
@@ -255,7 +248,7 @@ public class ProductionTests
         await AddBatchAsync("2025-DOMA-002", "Domates", "Kırmızı");
         Assert.Equal("Üretim olayı oluşturuldu ve plan kalemine bağlandı.", await ClickAsync(view, host, "Üretim Olayı Oluştur"));
 
-        using var con = Db();
+        using var con = TestSetup.Db();
         var ev = con.QuerySingle<(long Id, long PartiId, string OlayTuru, string Tarih, string SorumluKisi)>(
             "SELECT Id, PartiId, OlayTuru, Tarih, SorumluKisi FROM UretimOlaylari");
         Assert.Equal(pembe, ev.PartiId);

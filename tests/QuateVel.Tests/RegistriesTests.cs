@@ -10,13 +10,6 @@ namespace QuateVel.Tests;
 
 public class RegistriesTests
 {
-    private static SqliteConnection Db()
-    {
-        var con = new SqliteConnection(DbPaths.GetConnectionString());
-        con.Open();
-        return con;
-    }
-
     private static List<T> Items<T>(ListBox list) => (list.ItemsSource as IEnumerable<T>)?.ToList() ?? [];
 
     private static async Task<string?> SaveAsync(Control view, Window host)
@@ -52,7 +45,7 @@ public class RegistriesTests
         list.SelectedItem = row;
         TestUi.Click(view, "Sil");
         Assert.True(await TestUi.WaitUntil(() => Items<AreaRow>(list).Count == 0));
-        using var con = Db();
+        using var con = TestSetup.Db();
         Assert.Equal(0, con.ExecuteScalar<long>("SELECT COUNT(*) FROM Alanlar"));
         host.Close();
     }
@@ -62,7 +55,7 @@ public class RegistriesTests
     {
         TestSetup.FreshDataFolder();
         var areaId = await new AreasRepository().InsertAsync("Sera A", "Sera", null, null, null);
-        using (var con = Db())
+        using (var con = TestSetup.Db())
         {
             con.Execute("""
                 INSERT INTO UretimPartileri (PartiNo, BaslangicTarihi, UrunAdi, KaynakTuru, AlanId, Durum, OlusturmaTarihi)
@@ -81,7 +74,7 @@ public class RegistriesTests
         Assert.StartsWith("Hata:", message);
         Assert.Contains("FOREIGN KEY", message);
         Assert.True(host.IsVisible);
-        using var check = Db();
+        using var check = TestSetup.Db();
         Assert.Equal(1, check.ExecuteScalar<long>("SELECT COUNT(*) FROM Alanlar"));
         host.Close();
     }

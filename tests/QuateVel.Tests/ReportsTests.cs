@@ -29,7 +29,7 @@ public class ReportsTests
 
     private static void Exec(string sql, object? args = null)
     {
-        using var con = new SqliteConnection(DbPaths.GetConnectionString());
+        using var con = TestSetup.Db();
         con.Execute(sql, args);
     }
 

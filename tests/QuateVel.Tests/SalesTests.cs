@@ -17,7 +17,7 @@ public class SalesTests
     {
         TestSetup.FreshDataFolder();
         long batch, depot;
-        using (var con = new SqliteConnection(DbPaths.GetConnectionString()))
+        using (var con = TestSetup.Db())
         {
             var now = DateTime.UtcNow.ToString("O");
             batch = con.ExecuteScalar<long>("INSERT INTO UretimPartileri (PartiNo, BaslangicTarihi, UrunAdi, KaynakTuru, Durum, OlusturmaTarihi) VALUES ('P-001', '2026-01-01', 'Domates', 'Tohum', @batchStatus, @now); SELECT last_insert_rowid();", new { now, batchStatus });
@@ -100,7 +100,7 @@ public class SalesTests
         try
         {
             Assert.Equal("İptal veya imha edilmiş partiler için satış açılamaz.", await SaveAsync(view, host, 10, Approved));
-            using var con = new SqliteConnection(DbPaths.GetConnectionString());
+            using var con = TestSetup.Db();
             Assert.Equal(0, con.ExecuteScalar<long>("SELECT COUNT(*) FROM Satislar"));
         }
         finally { TestUi.CloseAll(); }

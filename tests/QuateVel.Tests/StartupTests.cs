@@ -100,7 +100,7 @@ public class StartupTests
             Assert.True(await TestUi.WaitUntil(() => Find<Border>(main, "DemoStatusBadge").IsVisible));
             Assert.StartsWith("Demo Modu", Find<TextBlock>(main, "DemoStatusText").Text);
 
-            using var con = new SqliteConnection(DbPaths.GetConnectionString());
+            using var con = TestSetup.Db();
             Assert.Equal("Yonetici", con.ExecuteScalar<string>("SELECT Rol FROM Kullanicilar WHERE KullaniciAdi = 'ayse'"));
         });
     }
@@ -163,7 +163,7 @@ public class StartupTests
         await CreateUserAsync();
         var user = (await new AuthService().SignInAsync("ayse", "gizli123")).User!;
         await new AuthService().SetRememberedSessionAsync(user, true);
-        using (var con = new SqliteConnection(DbPaths.GetConnectionString()))
+        using (var con = TestSetup.Db())
             con.Execute("UPDATE Kullanicilar SET AktifMi = 0");
 
         await StartAsync(desktop =>

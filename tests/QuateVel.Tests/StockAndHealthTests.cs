@@ -17,13 +17,6 @@ public class StockAndHealthTests
 {
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 
-    private static SqliteConnection Db()
-    {
-        var con = new SqliteConnection(DbPaths.GetConnectionString());
-        con.Open();
-        return con;
-    }
-
     private static List<T> Items<T>(ListBox list) => (list.ItemsSource as IEnumerable<T>)?.ToList() ?? [];
 
     private static List<string?> Cells(ListBox list) =>
@@ -42,7 +35,7 @@ public class StockAndHealthTests
     public async Task Stock_item_with_a_lot_is_saved_and_listed()
     {
         TestSetup.FreshDataFolder();
-        using (var con = Db())
+        using (var con = TestSetup.Db())
             con.Execute("INSERT INTO Depolar (Ad, Tur, OlusturmaTarihi) VALUES ('Ana Depo', 'Normal', @now)", new { now = DateTime.UtcNow.ToString("O") });
 
         var view = new StockItemsModuleView();
@@ -183,7 +176,7 @@ public class StockAndHealthTests
     {
         TestSetup.FreshDataFolder();
         long userId;
-        using (var con = Db())
+        using (var con = TestSetup.Db())
         {
             var now = DateTime.UtcNow.ToString("O");
             userId = con.ExecuteScalar<long>("INSERT INTO Kullanicilar (AdSoyad, KullaniciAdi, SifreHash, Rol, OlusturmaTarihi) VALUES ('Ayşe Yılmaz', 'ayse', 'x', 'Yonetici', @now); SELECT last_insert_rowid();", new { now });
@@ -217,7 +210,7 @@ public class StockAndHealthTests
             Assert.Equal(("P-001 | Domates | Sera 1", "01.03.2026", 7, "08.03.2026", 1.5), (row.PartiEtiketi, row.UygulamaTarihi, row.KarantinaSuresiGun, row.GuvenliHasatTarihi, row.KullanilanMiktar));
             Assert.Equal("Ayşe Yılmaz", row.UygulamayiYapanKullaniciAdi);
 
-            using var con = Db();
+            using var con = TestSetup.Db();
             var pest = con.QuerySingle<(string KullanilanUrunAdi, string GuvenliHasatTarihi)>("SELECT KullanilanUrunAdi, GuvenliHasatTarihi FROM PestisitKullanimKayitlari WHERE KaynakUygulamaId = @Id AND AktifMi = 1", new { row.Id });
             Assert.Equal(("Abamectin 18 EC", "08.03.2026"), pest);
             var quarantine = con.QuerySingle<(long Days, string Safe, string Status)>("SELECT KarantinaSuresiGun, GuvenliHasatTarihi, KarantinaDurumu FROM KarantinaKayitlari WHERE KaynakUygulamaId = @Id AND AktifMi = 1", new { row.Id });
@@ -238,7 +231,7 @@ public class StockAndHealthTests
 
             view.FindControl<TextBox>("QuarantineDaysBox")!.Text = "0";
             Assert.Equal("Kayıt başarıyla güncellendi ve listede gösterildi.", await ClickAsync(view, host, "Kaydet"));
-            using var con = Db();
+            using var con = TestSetup.Db();
             Assert.Equal(0L, con.ExecuteScalar<long>("SELECT COUNT(*) FROM KarantinaKayitlari WHERE AktifMi = 1"));
             Assert.Equal(1L, con.ExecuteScalar<long>("SELECT COUNT(*) FROM PestisitKullanimKayitlari WHERE AktifMi = 1"));
 

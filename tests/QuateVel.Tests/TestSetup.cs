@@ -16,6 +16,13 @@ public static class TestSetup
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
         .With<Avalonia.Controls.Platform.IStorageProviderFactory>(SaveDialogAnswer.Instance);
 
+    public static Microsoft.Data.Sqlite.SqliteConnection Db()
+    {
+        var con = new Microsoft.Data.Sqlite.SqliteConnection(QuateVel.Data.DbPaths.GetConnectionString());
+        con.Open();
+        return con;
+    }
+
     /// <summary>Points LocalApplicationData at a new empty folder and creates the schema there.</summary>
     public static string FreshDataFolder(bool initialize = true)
     {
