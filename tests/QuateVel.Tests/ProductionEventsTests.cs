@@ -256,6 +256,7 @@ public class ProductionEventsTests
         Assert.True(await TestUi.WaitUntil(() => Equals(star.Header, "Favorilerden Kaldır")));
         var typeBox = C<ComboBox>(view, "EventTypeBox");
         Assert.Equal("★ Sulama", typeBox.Items.Cast<object>().First().ToString());
+        Assert.True(await TestUi.WaitUntil(() => typeBox.Bounds.Width == 220));
 
         Fill(view, ("DateBox", "10.04.2025"));
         Assert.Equal("Kayıt başarılı.", await SaveAsync(view, host));

@@ -215,8 +215,15 @@ public class ProductionTests
         Assert.True(await TestUi.WaitUntil(() => items.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text == "Planlandı") == 2));
 
         plans.SelectedItem = Items<ProductionPlanRow>(plans)[0];
+        var biber = Items<ProductionPlanItemRow>(items).Single(x => x.CropName == "Biber");
+        items.SelectedItem = biber;
         Assert.Equal("Plan aktifleştirildi.", await ClickAsync(view, host, "Planı Aktifleştir"));
         Assert.Equal("1", view.FindControl<TextBlock>("ActivePlansSummaryText")!.Text);
+        view.FindControl<TextBox>("PlanItemNotesBox")!.Text = "Gölgeleme";
+        Assert.StartsWith("Plan kalemi kaydedildi.", await ClickAsync(view, host, "Plan Kalemi Güncelle"));
+        Assert.Equal(2, Items<ProductionPlanItemRow>(items).Count);
+        using (var con = TestSetup.Db())
+            Assert.Equal("Gölgeleme", con.ExecuteScalar<string>("SELECT Notes FROM ProductionPlanItems WHERE Id = @Id", new { biber.Id }));
         Assert.Equal("Plan tamamlandı olarak işaretlendi.", await ClickAsync(view, host, "Tamamlandı İşaretle"));
         using (var con = TestSetup.Db())
             Assert.Equal("Completed", con.ExecuteScalar<string>("SELECT Status FROM ProductionPlans"));

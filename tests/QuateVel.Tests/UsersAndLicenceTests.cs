@@ -223,9 +223,10 @@ public class UsersAndLicenceTests
     [AvaloniaFact]
     public async Task The_licence_page_shows_the_demo_status()
     {
-        await FreshWithAdminAsync();
-        var view = new LicenseInfoModuleView();
-        var host = TestUi.Host(view);
+        var main = new MainWindow(await FreshWithAdminAsync());
+        main.Show();
+        TestUi.Click(main.FindControl<Button>("LicenseInfoNavButton")!);
+        var view = Assert.IsType<LicenseInfoModuleView>(main.FindControl<ContentControl>("ContentHost")!.Content);
         try
         {
             var info = view.FindControl<TextBlock>("InfoTextBlock")!;
@@ -237,6 +238,7 @@ public class UsersAndLicenceTests
             Assert.Equal("1/1", view.FindControl<TextBlock>("ActiveUserCountTextBlock")!.Text);
             Assert.False(view.FindControl<Button>("RemoveDeviceButton")!.IsVisible);
             Assert.NotEmpty(view.FindControl<DataGrid>("DevicesGrid")!.GetVisualChildren());
+            Assert.InRange(view.Bounds.Width, 1040, main.Width);
         }
         finally { TestUi.CloseAll(); }
     }

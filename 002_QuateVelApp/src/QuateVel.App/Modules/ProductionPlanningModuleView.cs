@@ -139,6 +139,7 @@ public partial class ProductionPlanningModuleView : UserControl
     private async System.Threading.Tasks.Task RefreshPlanItemsAsync()
     {
         var selectedPlanId = _editingPlanId;
+        var selectedItemId = _editingItemId;
         var selectedArea = AreaFilterBox.SelectedItem as AreaLookupOption;
         var selectedCustomer = CustomerFilterBox.SelectedItem as CustomerLookupOption;
         var selectedStatus = (StatusFilterBox.SelectedItem as OptionItem)?.Value;
@@ -158,9 +159,9 @@ public partial class ProductionPlanningModuleView : UserControl
         PlanItemsListBox.ItemsSource = _planItems.ToList();
         PlanItemsCountText.Text = _planItems.Count == 0 ? "Kayıt yok." : $"{_planItems.Count} plan kalemi listeleniyor.";
 
-        if (_editingItemId.HasValue)
+        if (selectedItemId.HasValue)
         {
-            var target = _planItems.FirstOrDefault(x => x.Id == _editingItemId.Value);
+            var target = _planItems.FirstOrDefault(x => x.Id == selectedItemId.Value);
             if (target is not null)
             {
                 PlanItemsListBox.SelectedItem = target;
