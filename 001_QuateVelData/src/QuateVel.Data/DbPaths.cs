@@ -70,8 +70,9 @@ public static class DbPaths
 
             File.Copy(legacyDb, targetDb, overwrite: false);
         }
-        catch
+        catch (Exception ex) when (!File.Exists(Path.Combine(newDirectory, "quatevel.db")))
         {
+            throw new InvalidOperationException("Eski QUATEVEL veritabanı yeni klasöre taşınamadı.", ex);
         }
     }
 }
