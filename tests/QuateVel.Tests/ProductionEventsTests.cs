@@ -170,7 +170,15 @@ public class ProductionEventsTests
             var health = con.QuerySingle<(string Product, string? Target, string? Safe, long Active)>(
                 "SELECT KullanilanUrunAdi, ZararliVeyaHastalikAdi, GuvenliHasatTarihi, AktifMi FROM BitkiKorumaUygulamalari WHERE KaynakUretimOlayiId = @Id", new { row.Id });
             Assert.Equal(("Deltamethrin", "Yaprak biti", "17.04.2025", 1L), health);
+            var applicationId = con.ExecuteScalar<long>("SELECT Id FROM BitkiKorumaUygulamalari WHERE KaynakUretimOlayiId = @Id", new { row.Id });
+            var userId = con.ExecuteScalar<long>("SELECT Id FROM Kullanicilar WHERE KullaniciAdi = 'test'");
+            await new PlantHealthComplianceRepository().UpdateApplicationAsync(applicationId, row.PartiId, null, "Domates", "Yaprak biti", "Deltamethrin", null, "10.04.2025", null, 2, "Litre", userId, null, 7, "17.04.2025", "Elle düzeltildi");
         }
+
+        await SelectRowAsync(view, "10.04.2025");
+        Assert.Equal("Kayıt başarılı.", await SaveAsync(view, host));
+        using (var con = TestSetup.Db())
+            Assert.Equal(1L, con.ExecuteScalar<long>("SELECT COUNT(*) FROM BitkiKorumaUygulamalari WHERE AktifMi = 1"));
 
         await SelectRowAsync(view, "10.04.2025");
         Assert.Equal("2", C<TextBox>(view, "ConsumableAmountBox").Text);

@@ -235,7 +235,7 @@ SELECT last_insert_rowid();";
         var now = DateTime.UtcNow.ToString("O");
 
         const string updateSql = @"UPDATE BitkiKorumaUygulamalari
-SET KaynakUretimOlayiId = @KaynakUretimOlayiId,
+SET KaynakUretimOlayiId = IFNULL(@KaynakUretimOlayiId, KaynakUretimOlayiId),
     UretimPartisiId = @UretimPartisiId,
     AlanId = @AlanId,
     UrunAdi = @UrunAdi,
