@@ -92,6 +92,10 @@ public class ReportsTests
             Assert.Contains("400 TL", shown);
             Assert.Contains("250 TL", shown);
             Assert.Contains("1.500 TL", shown);
+
+            for (var lot = 3; lot <= 10; lot++)
+                Exec("INSERT INTO StockLots (StockItemId, LotNo, CurrentQuantity, Unit, CreatedAtUtc) VALUES (1, @LotNo, 1, 'kg', @Now)", new { LotNo = $"L-{lot}", Now = DateTime.Now.ToString("s") });
+            Assert.Equal(9, (await new ControlPanelRepository().GetSummaryAsync()).CriticalStockCount);
         }
         finally
         {

@@ -43,7 +43,7 @@ public sealed class ControlPanelRepository
         => (await _planningRepository.GetSummaryAsync()).DelayedItemCount;
 
     public async Task<int> GetUpcomingTaskCountAsync()
-        => (await _planningRepository.GetUpcomingTasksAsync(40)).Count(x => x.DaysRemaining >= 0 && x.DaysRemaining <= 3);
+        => (await _planningRepository.GetUpcomingTasksAsync(int.MaxValue)).Count(x => x.DaysRemaining >= 0 && x.DaysRemaining <= 3);
 
     public async Task<int> GetDelayedProductionEventCountAsync()
     {
@@ -62,7 +62,7 @@ WHERE AktifMi = 1
     }
 
     public async Task<int> GetCriticalStockCountAsync()
-        => (await GetCriticalStockItemsAsync()).Count;
+        => (await _stockItemsRepository.GetLotsWithItemAndDepotAsync()).Count(x => x.Active == 1 && x.CurrentQuantity <= 5);
 
     public async Task<ControlPanelBackupStatusRow?> GetBackupStatusAsync()
     {
