@@ -96,6 +96,8 @@ public class UsersAndLicenceTests
         try
         {
             view.FindControl<TextBox>("BusinessNameTextBox")!.Text = "Yeşil Fide A.Ş.";
+            view.FindControl<TextBox>("SearchTextBox")!.Text = "yok";
+            Assert.True(await TestUi.WaitUntil(() => view.FindControl<TextBlock>("CountTextBlock")!.Text!.StartsWith("0 ")));
             view.FindControl<TextBox>("BusinessPhoneTextBox")!.Text = "0232 000 00 00";
             TestUi.Click(view, "İşletme Bilgilerini Kaydet");
             Assert.Contains("İşletme bilgileri kaydedildi.", await TestUi.TakeMessageAsync(host));

@@ -18,6 +18,7 @@ public partial class UsersModuleView : UserControl
         new(Core.Security.UserRole.Muhasebe, "Muhasebe")
     ];
     private UserListItem? _selected;
+    private bool _businessProfileLoaded;
 
     public UsersModuleView(AuthenticatedUser currentUser)
     {
@@ -32,7 +33,11 @@ public partial class UsersModuleView : UserControl
 
     private async Task LoadAsync()
     {
-        await LoadBusinessProfileAsync();
+        if (!_businessProfileLoaded)
+        {
+            _businessProfileLoaded = true;
+            await LoadBusinessProfileAsync();
+        }
         var users = await _service.GetUsersAsync(SearchTextBox.Text);
         _rows.Clear();
         foreach (var user in users)
@@ -149,7 +154,14 @@ public partial class UsersModuleView : UserControl
 
     private async void SearchTextBox_TextChanged(object? sender, TextChangedEventArgs e)
     {
-        await LoadAsync();
+        try
+        {
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowMessageAsync(GetWindow(), "Bilgi", "Hata: " + ex.Message);
+        }
     }
 
     private async void SaveBusinessProfile_Click(object? sender, RoutedEventArgs e)
