@@ -67,6 +67,8 @@ public partial class ControlPanelModuleView : UserControl
             return;
 
         container.Children.Clear();
+        var canvas = new Canvas();
+        container.Children.Add(canvas);
 
         double barWidth = 80;
         double spacing = 20;
@@ -141,10 +143,10 @@ public partial class ControlPanelModuleView : UserControl
         Canvas.SetLeft(harvestLabel, margin + barWidth + spacing);
         Canvas.SetBottom(harvestLabel, 6);
 
-        container.Children.Add(inputBar);
-        container.Children.Add(inputLabel);
-        container.Children.Add(harvestBar);
-        container.Children.Add(harvestLabel);
+        canvas.Children.Add(inputBar);
+        canvas.Children.Add(inputLabel);
+        canvas.Children.Add(harvestBar);
+        canvas.Children.Add(harvestLabel);
     }
 
     private static Control BuildMetricBarRow() => BuildBarRow(260, 8);
