@@ -177,10 +177,17 @@ public partial class StockItemsModuleView : UserControl
             return;
         }
 
-        await _stockItemsRepository.SetItemActiveAsync(row.Id, activate);
-        _editingItemId = row.Id;
-        await ReloadAsync();
-        SelectItemById(row.Id);
+        try
+        {
+            await _stockItemsRepository.SetItemActiveAsync(row.Id, activate);
+            _editingItemId = row.Id;
+            await ReloadAsync();
+            SelectItemById(row.Id);
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Stok ürünü durumu değiştirilemedi: {ex.Message}");
+        }
     }
 
     private void ClearItem_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => ResetItemForm();
@@ -304,9 +311,16 @@ public partial class StockItemsModuleView : UserControl
             return;
         }
 
-        await _stockItemsRepository.SetLotActiveAsync(row.Id, activate);
-        await ReloadAsync();
-        SelectLotById(row.Id);
+        try
+        {
+            await _stockItemsRepository.SetLotActiveAsync(row.Id, activate);
+            await ReloadAsync();
+            SelectLotById(row.Id);
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Stok lotu durumu değiştirilemedi: {ex.Message}");
+        }
     }
 
     private void ClearLot_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => ResetLotForm();
