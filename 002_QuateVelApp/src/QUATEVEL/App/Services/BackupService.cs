@@ -200,6 +200,8 @@ public sealed class BackupService
                 return incomingValidation;
             }
 
+            SqliteConnection.ClearAllPools();
+
             if (File.Exists(currentDbPath))
             {
                 File.Replace(incomingPath, currentDbPath, null, true);
