@@ -381,7 +381,7 @@ public partial class BiologicalAgentsModuleView : UserControl
         LotNumberBox.Text = row.PartiNumarasi;
         EntryDateBox.Text = row.GirisTarihi.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         ExpiryDateBox.Text = row.SonKullanmaTarihi.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        LotQuantityBox.Text = row.Miktar.ToString("0.##", CultureInfo.CurrentCulture);
+        LotQuantityBox.Text = row.Miktar.ToString("0.##", CultureInfo.InvariantCulture);
         LotUnitBox.SelectedItem = row.Birim;
         LotLocationBox.Text = row.DepoKonumu;
         LotStatusBox.Text = AppDatabase.BiologicalAging.DetermineStatus(row.GirisTarihi, row.SonKullanmaTarihi, row.Miktar);
