@@ -101,8 +101,10 @@ internal static class DialogService
 
         if (owner is null)
         {
+            var closed = new TaskCompletionSource<bool>();
+            window.Closed += (_, _) => closed.TrySetResult(result);
             window.Show();
-            return false;
+            return await closed.Task;
         }
 
         await window.ShowDialog(owner);
