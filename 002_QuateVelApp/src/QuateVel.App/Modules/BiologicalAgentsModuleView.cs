@@ -161,8 +161,15 @@ public partial class BiologicalAgentsModuleView : UserControl
 
     private async void ApplyFilters_Click(object? sender, RoutedEventArgs e)
     {
-        await LoadLotsAsync();
-        await LoadSummaryAsync();
+        try
+        {
+            await LoadLotsAsync();
+            await LoadSummaryAsync();
+        }
+        catch (Exception exception)
+        {
+            await ShowMessageAsync("Biyolojik ajanlar yüklenemedi: " + exception.Message);
+        }
     }
 
     private void ProductSelectBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
