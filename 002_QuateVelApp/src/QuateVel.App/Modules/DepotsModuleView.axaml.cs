@@ -15,7 +15,17 @@ public partial class DepotsModuleView : UserControl
         InitializeComponent();
         DepotTypeBox.SelectedIndex = 0; // "Standart"
 
-        AttachedToVisualTree += async (_, _) => await ReloadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync($"Hata: {ex.Message}");
+            }
+        };
     }
 
     async Task ReloadAsync()
