@@ -31,7 +31,14 @@ public partial class ProductionBatchesModuleView : UserControl
 
         AttachedToVisualTree += async (_, _) =>
         {
-            await LoadAsync();
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync("Hata: " + ex.Message);
+            }
         };
     }
 
@@ -71,7 +78,14 @@ public partial class ProductionBatchesModuleView : UserControl
 
     private async void ApplyFilters_Click(object? sender, RoutedEventArgs e)
     {
-        await ReloadAsync();
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void GeneratePartyNo_Click(object? sender, RoutedEventArgs e)
