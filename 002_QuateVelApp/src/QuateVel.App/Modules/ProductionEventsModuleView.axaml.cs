@@ -50,11 +50,18 @@ public partial class ProductionEventsModuleView : UserControl
             return;
         }
 
-        await _biologicalAgentsRepository.RemoveUsageByProductionEventAsync(row.Id, true);
-        await _plantHealthRepository.SoftDeleteByProductionEventAsync(row.Id);
-        await SoftDeleteProductionEventWithMovementAsync(row.Id);
-        await ReloadAsync();
-        ResetForm();
+        try
+        {
+            await _biologicalAgentsRepository.RemoveUsageByProductionEventAsync(row.Id, true);
+            await _plantHealthRepository.SoftDeleteByProductionEventAsync(row.Id);
+            await SoftDeleteProductionEventWithMovementAsync(row.Id);
+            await ReloadAsync();
+            ResetForm();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Silme başarısız: {ex.Message}");
+        }
     }
 
     private async Task SoftDeleteProductionEventWithMovementAsync(long eventId)
