@@ -195,6 +195,11 @@ public class ProductionTests
 
         Assert.Equal("Önce bir plan seçin veya yeni plan kaydedin.", await ClickAsync(view, host, "Plan Kalemi Ekle"));
         view.FindControl<TextBox>("PlanNameBox")!.Text = "İlkbahar";
+        var startDate = view.FindControl<TextBox>("PlanStartDateBox")!;
+        var validStart = startDate.Text;
+        startDate.Text = "31.02.2026";
+        Assert.Equal("Plan kaydedilemedi: Başlangıç tarihi geçerli değil.", await ClickAsync(view, host, "Planı Kaydet"));
+        startDate.Text = validStart;
         Assert.Equal("Plan kaydedildi.", await ClickAsync(view, host, "Planı Kaydet"));
         var plan = Assert.Single(Items<ProductionPlanRow>(plans));
         Assert.Equal(($"PLAN-{year}-0001", "Draft"), (plan.PlanNo, plan.Status));

@@ -183,7 +183,11 @@ public partial class ProductionPlanningModuleView : UserControl
         if (string.IsNullOrWhiteSpace(value))
             throw new InvalidOperationException(fieldLabel + " boş olamaz.");
 
-        return ParseDate(value);
+        var parsed = ParseDate(value);
+        if (parsed == null)
+            throw new InvalidOperationException(fieldLabel + " geçerli değil.");
+
+        return parsed;
     }
 
     private static DateTime? ParseOptionalDate(string? value, string fieldLabel)
