@@ -24,7 +24,17 @@ public partial class ReadySeedlingPurchasesModuleView : UserControl
         InitializeComponent();
         UnitBox.Text = "Adet";
         DateBox.Text = DisplayFormatter.InputDate(DateTime.Today);
-        AttachedToVisualTree += async (_, _) => await LoadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync("Hata: " + ex.Message);
+            }
+        };
     }
 
     private async System.Threading.Tasks.Task LoadAsync()
@@ -181,9 +191,16 @@ public partial class ReadySeedlingPurchasesModuleView : UserControl
             return;
         }
 
-        await _repo.DeleteAsync(row.Id);
-        ResetForm();
-        await ReloadAsync();
+        try
+        {
+            await _repo.DeleteAsync(row.Id);
+            ResetForm();
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private void ResetForm()
@@ -203,12 +220,26 @@ public partial class ReadySeedlingPurchasesModuleView : UserControl
 
     private async void SupplierSearchBox_TextChanged(object? sender, TextChangedEventArgs e)
     {
-        await LoadSuppliersAsync();
+        try
+        {
+            await LoadSuppliersAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void FavoriteSuppliersOnlyBox_Changed(object? sender, RoutedEventArgs e)
     {
-        await LoadSuppliersAsync();
+        try
+        {
+            await LoadSuppliersAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private void ComparisonPanel_PeriodChanged(object? sender, QuateVel.Core.Reporting.ComparisonPeriodType e)
