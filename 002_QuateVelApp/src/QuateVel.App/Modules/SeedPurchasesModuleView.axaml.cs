@@ -29,7 +29,14 @@ public partial class SeedPurchasesModuleView : UserControl
 
         AttachedToVisualTree += async (_, _) =>
         {
-            await LoadAsync();
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync("Hata: " + ex.Message);
+            }
         };
     }
 
@@ -179,9 +186,16 @@ public partial class SeedPurchasesModuleView : UserControl
             return;
         }
 
-        await _repo.DeleteAsync(row.Id);
-        ResetForm();
-        await ReloadAsync();
+        try
+        {
+            await _repo.DeleteAsync(row.Id);
+            ResetForm();
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private void ResetForm()
@@ -199,9 +213,29 @@ public partial class SeedPurchasesModuleView : UserControl
         EditModeText.Text = "";
     }
 
-    private async void SupplierSearchBox_TextChanged(object? sender, TextChangedEventArgs e) => await LoadSuppliersAsync();
+    private async void SupplierSearchBox_TextChanged(object? sender, TextChangedEventArgs e)
+    {
+        try
+        {
+            await LoadSuppliersAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
+    }
 
-    private async void FavoriteSuppliersOnlyBox_Changed(object? sender, RoutedEventArgs e) => await LoadSuppliersAsync();
+    private async void FavoriteSuppliersOnlyBox_Changed(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await LoadSuppliersAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
+    }
 
     private void ComparisonPanel_PeriodChanged(object? sender, ComparisonPeriodType e)
     {
