@@ -19,7 +19,17 @@ public partial class SuppliersModuleView : UserControl
     {
         InitializeComponent();
         SupplierTypeBox.SelectedIndex = 0;
-        AttachedToVisualTree += async (_, _) => await ReloadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync($"Hata: {ex.Message}");
+            }
+        };
     }
 
     private async Task ReloadAsync()
@@ -133,9 +143,29 @@ public partial class SuppliersModuleView : UserControl
         EditModeText.Text = string.Empty;
     }
 
-    private async void SupplierSearchBox_TextChanged(object? sender, TextChangedEventArgs e) => await ReloadAsync();
+    private async void SupplierSearchBox_TextChanged(object? sender, TextChangedEventArgs e)
+    {
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Hata: {ex.Message}");
+        }
+    }
 
-    private async void FavoritesOnlyBox_Changed(object? sender, RoutedEventArgs e) => await ReloadAsync();
+    private async void FavoritesOnlyBox_Changed(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Hata: {ex.Message}");
+        }
+    }
 
     private async void ExportExcel_Click(object? sender, RoutedEventArgs e)
     {
