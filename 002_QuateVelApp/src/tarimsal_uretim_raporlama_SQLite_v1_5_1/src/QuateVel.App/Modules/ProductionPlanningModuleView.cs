@@ -27,7 +27,16 @@ public partial class ProductionPlanningModuleView : UserControl
     }
 
     private async void ApplyFilters_Click(object sender, RoutedEventArgs e)
-        => await RefreshPlanItemsAsync();
+    {
+        try
+        {
+            await RefreshPlanItemsAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Plan kalemleri yüklenemedi: " + ex.Message);
+        }
+    }
 
     private async void ClearFilters_Click(object sender, RoutedEventArgs e)
     {
@@ -39,7 +48,14 @@ public partial class ProductionPlanningModuleView : UserControl
         DateToFilterBox.Text = string.Empty;
         CustomerFilterBox.SelectedIndex = 0;
         PriorityFilterBox.SelectedIndex = 0;
-        await RefreshPlanItemsAsync();
+        try
+        {
+            await RefreshPlanItemsAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Plan kalemleri yüklenemedi: " + ex.Message);
+        }
     }
 
     private async void PlansListBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -161,7 +177,15 @@ public partial class ProductionPlanningModuleView : UserControl
             return;
         }
 
-        await _repo.DeletePlanAsync(row.Id);
+        try
+        {
+            await _repo.DeletePlanAsync(row.Id);
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Plan silinemedi: " + ex.Message);
+            return;
+        }
         await PrepareNewPlanAsync();
         NewPlanItem_Click(sender, e);
         await RefreshAllAsync();
@@ -375,7 +399,15 @@ public partial class ProductionPlanningModuleView : UserControl
             return;
         }
 
-        await _repo.DeletePlanItemAsync(row.Id);
+        try
+        {
+            await _repo.DeletePlanItemAsync(row.Id);
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Plan kalemi silinemedi: " + ex.Message);
+            return;
+        }
         NewPlanItem_Click(sender, e);
         await RefreshAllAsync();
         await ShowMessageAsync("Plan kalemi silindi.");
