@@ -142,11 +142,11 @@ public static class DisplayFormatter
             case long longValue:
                 return longValue;
             case string text when !string.IsNullOrWhiteSpace(text):
-                if (decimal.TryParse(text, NumberStyles.Any, TrCulture, out var parsed))
+                if (decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed))
                 {
                     return parsed;
                 }
-                if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out parsed))
+                if (decimal.TryParse(text, NumberStyles.Any, TrCulture, out parsed))
                 {
                     return parsed;
                 }
