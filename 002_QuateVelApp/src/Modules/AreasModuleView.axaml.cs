@@ -16,7 +16,17 @@ public partial class AreasModuleView : UserControl
         InitializeComponent();
         TypeBox.SelectedIndex = 0;
 
-        AttachedToVisualTree += async (_, _) => await ReloadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync($"Hata: {ex.Message}");
+            }
+        };
     }
 
     private async Task ReloadAsync()

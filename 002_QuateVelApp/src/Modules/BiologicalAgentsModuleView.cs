@@ -30,11 +30,18 @@ public partial class BiologicalAgentsModuleView
             return;
         }
 
-        await _repository.SoftDeleteProductAsync(_editingProductId.Value);
-        ResetProductForm();
-        await LoadProductsAsync();
-        await LoadLotsAsync();
-        await LoadSummaryAsync();
+        try
+        {
+            await _repository.SoftDeleteProductAsync(_editingProductId.Value);
+            ResetProductForm();
+            await LoadProductsAsync();
+            await LoadLotsAsync();
+            await LoadSummaryAsync();
+        }
+        catch (Exception exception)
+        {
+            await ShowMessageAsync("Ürün kaydı silinemedi: " + exception.Message);
+        }
     }
 
     private async void SaveLot_Click(object? sender, RoutedEventArgs e)
@@ -132,10 +139,17 @@ public partial class BiologicalAgentsModuleView
             return;
         }
 
-        await _repository.SoftDeleteLotAsync(_editingLotId.Value);
-        ResetLotForm();
-        await LoadLotsAsync();
-        await LoadSummaryAsync();
+        try
+        {
+            await _repository.SoftDeleteLotAsync(_editingLotId.Value);
+            ResetLotForm();
+            await LoadLotsAsync();
+            await LoadSummaryAsync();
+        }
+        catch (Exception exception)
+        {
+            await ShowMessageAsync("Lot kaydı silinemedi: " + exception.Message);
+        }
     }
 
     private async void ExportExcel_Click(object? sender, RoutedEventArgs e)

@@ -18,7 +18,17 @@ public partial class CustomersModuleView : UserControl
     public CustomersModuleView()
     {
         InitializeComponent();
-        AttachedToVisualTree += async (_, _) => await ReloadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync("Hata: " + ex.Message);
+            }
+        };
     }
 
     private async Task ReloadAsync()
@@ -105,9 +115,16 @@ public partial class CustomersModuleView : UserControl
             return;
         }
 
-        await _repo.SoftDeleteAsync(row.Id);
-        ResetForm();
-        await ReloadAsync();
+        try
+        {
+            await _repo.SoftDeleteAsync(row.Id);
+            ResetForm();
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private void ResetForm()
@@ -134,12 +151,26 @@ public partial class CustomersModuleView : UserControl
 
     private async void SearchBox_TextChanged(object? sender, TextChangedEventArgs e)
     {
-        await ReloadAsync();
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void ActiveOnlyBox_Changed(object? sender, RoutedEventArgs e)
     {
-        await ReloadAsync();
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void ExportExcel_Click(object? sender, RoutedEventArgs e)

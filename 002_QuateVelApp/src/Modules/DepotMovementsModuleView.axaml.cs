@@ -26,7 +26,17 @@ public partial class DepotMovementsModuleView : UserControl
         DateBox.Text = DisplayFormatter.InputDate(DateTime.Today);
         TimeBox.Text = DateTime.Now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         StatusBox.SelectedIndex = 1;
-        AttachedToVisualTree += async (_, _) => await LoadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync("Hata: " + ex.Message);
+            }
+        };
     }
 
     private async Task LoadAsync()
@@ -85,8 +95,15 @@ public partial class DepotMovementsModuleView : UserControl
 
     private async void ApplyFilters_Click(object? sender, RoutedEventArgs e)
     {
-        await ReloadAsync();
-        await ReloadStockSummaryAsync();
+        try
+        {
+            await ReloadAsync();
+            await ReloadStockSummaryAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private void MovementsListBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -130,9 +147,16 @@ public partial class DepotMovementsModuleView : UserControl
             return;
         }
 
-        await _repo.SoftDeleteAsync(_selectedMovement.Id);
-        await ReloadAsync();
-        await ReloadStockSummaryAsync();
+        try
+        {
+            await _repo.SoftDeleteAsync(_selectedMovement.Id);
+            await ReloadAsync();
+            await ReloadStockSummaryAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
         ResetForm();
     }
 

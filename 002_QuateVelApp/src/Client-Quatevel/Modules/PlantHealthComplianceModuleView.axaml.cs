@@ -38,7 +38,17 @@ public partial class PlantHealthComplianceModuleView : UserControl
             ResponsibleEngineerBox.Text = currentUser.AdSoyad;
         }
 
-        AttachedToVisualTree += async (_, _) => await LoadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync("Hata: " + ex.Message);
+            }
+        };
     }
 
     private async Task LoadAsync()
@@ -99,7 +109,16 @@ public partial class PlantHealthComplianceModuleView : UserControl
     }
 
     private async void ApplyFilters_Click(object? sender, RoutedEventArgs e)
-        => await ReloadAsync();
+    {
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
+    }
 
     private void BatchBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
@@ -321,9 +340,16 @@ public partial class PlantHealthComplianceModuleView : UserControl
             return;
         }
 
-        await _repository.SoftDeleteApplicationAsync(row.Id);
-        ResetForm();
-        await ReloadAsync();
+        try
+        {
+            await _repository.SoftDeleteApplicationAsync(row.Id);
+            ResetForm();
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void InsertSampleData_Click(object? sender, RoutedEventArgs e)

@@ -206,7 +206,17 @@ public partial class ProductionEventsModuleView
         RefreshCostComparison(rows);
     }
 
-    private async void ApplyFilters_Click(object? sender, RoutedEventArgs e) => await ReloadAsync();
+    private async void ApplyFilters_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Üretim olayları yüklenemedi: " + ex.Message);
+        }
+    }
 
     private async void EventTypeBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {

@@ -31,7 +31,17 @@ public partial class SalesModuleView : UserControl
         CurrencyBox.SelectedIndex = 0;
         PaymentStatusBox.SelectedIndex = 0;
         SaleStatusBox.SelectedIndex = 0;
-        AttachedToVisualTree += async (_, _) => await LoadAsync();
+        AttachedToVisualTree += async (_, _) =>
+        {
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync("Hata: " + ex.Message);
+            }
+        };
     }
 
     private async Task LoadAsync()
@@ -111,7 +121,14 @@ public partial class SalesModuleView : UserControl
 
     private async void ApplyFilters_Click(object? sender, RoutedEventArgs e)
     {
-        await ReloadAsync();
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void SaveSale_Click(object? sender, RoutedEventArgs e)
@@ -298,10 +315,17 @@ public partial class SalesModuleView : UserControl
             return;
         }
 
-        await _repo.SoftDeleteAsync(_selectedSale.Id, _selectedSale.DepoHareketiId);
-        await ReloadAsync();
-        ResetForm();
-        await EnsureGeneratedSaleNoAsync();
+        try
+        {
+            await _repo.SoftDeleteAsync(_selectedSale.Id, _selectedSale.DepoHareketiId);
+            await ReloadAsync();
+            ResetForm();
+            await EnsureGeneratedSaleNoAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync("Hata: " + ex.Message);
+        }
     }
 
     private async void ExportExcel_Click(object? sender, RoutedEventArgs e)
