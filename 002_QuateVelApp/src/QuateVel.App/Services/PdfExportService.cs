@@ -788,7 +788,7 @@ internal static class PdfExportService
                 return true;
         }
 
-        return double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out number) ||
+        return double.TryParse(value.ToString(), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number) ||
                double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.GetCultureInfo("tr-TR"), out number);
     }
 
