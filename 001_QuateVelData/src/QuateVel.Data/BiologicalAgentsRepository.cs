@@ -271,7 +271,7 @@ VALUES
 SELECT last_insert_rowid();
 ";
 
-        var id = await con.ExecuteScalarAsync<long>(sql, new
+        return await con.ExecuteScalarAsync<long>(sql, new
         {
             UrunAdi = urunAdi,
             OrganizmaAdi = NullIfWhiteSpace(organizmaAdi),
@@ -287,8 +287,6 @@ SELECT last_insert_rowid();
             OlusturmaTarihi = DateTime.UtcNow.ToString("O"),
             GuncellemeTarihi = DateTime.UtcNow.ToString("O")
         });
-
-        return id;
     }
 
     public async Task UpdateProductAsync(
@@ -386,7 +384,7 @@ VALUES
 SELECT last_insert_rowid();
 ";
 
-        var id = await con.ExecuteScalarAsync<long>(sql, new
+        return await con.ExecuteScalarAsync<long>(sql, new
         {
             UrunId = urunId,
             PartiNo = partiNo,
@@ -400,8 +398,6 @@ SELECT last_insert_rowid();
             OlusturmaTarihi = DateTime.UtcNow.ToString("O"),
             GuncellemeTarihi = DateTime.UtcNow.ToString("O")
         });
-
-        return id;
     }
 
     public async Task UpdateLotAsync(

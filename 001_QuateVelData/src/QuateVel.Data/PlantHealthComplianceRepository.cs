@@ -418,7 +418,7 @@ VALUES
 );
 SELECT last_insert_rowid();";
 
-        var id = await con.ExecuteScalarAsync<long>(sql, new
+        return await con.ExecuteScalarAsync<long>(sql, new
         {
             Id = (long?)null,
             UretimPartisiId = productionBatchId,
@@ -433,8 +433,6 @@ SELECT last_insert_rowid();";
             GuncellemeTarihi = now,
             GozlemSeviyesi = "Orta"
         });
-
-        return id;
     }
 
     private static async Task EnsureProductionBatchExistsAsync(

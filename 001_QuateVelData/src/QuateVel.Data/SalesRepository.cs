@@ -243,7 +243,7 @@ WHERE Id = @Id;",
         var description = "Satis nedeniyle cikis: " + request.SatisNo;
         if (!currentMovementId.HasValue)
         {
-            var insertedId = await con.ExecuteScalarAsync<long>(
+            return await con.ExecuteScalarAsync<long>(
                 @"INSERT INTO DepoHareketleri
 (
     PartiId, DepoId, HareketTuru, Tarih, Saat, Miktar, Birim, KaynakDepoId, HedefDepoId,
@@ -270,7 +270,6 @@ SELECT last_insert_rowid();",
                     GuncellemeTarihi = now
                 },
                 tx);
-            return insertedId;
         }
 
         await con.ExecuteAsync(

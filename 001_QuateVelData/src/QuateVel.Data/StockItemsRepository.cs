@@ -235,7 +235,7 @@ VALUES
 SELECT last_insert_rowid();
 ";
 
-        var newId = await con.ExecuteScalarAsync<long>(sql, new
+        return await con.ExecuteScalarAsync<long>(sql, new
         {
             Name = name,
             Category = category,
@@ -246,8 +246,6 @@ SELECT last_insert_rowid();
             CreatedAtUtc = now,
             UpdatedAtUtc = now
         });
-
-        return newId;
     }
 
     public async Task<int> UpdateItemAsync(
@@ -312,7 +310,7 @@ VALUES
 SELECT last_insert_rowid();
 ";
 
-        var newId = await con.ExecuteScalarAsync<long>(sql, new
+        return await con.ExecuteScalarAsync<long>(sql, new
         {
             StockItemId = stockItemId,
             LotNo = string.IsNullOrWhiteSpace(lotNo) ? null : lotNo.Trim(),
@@ -325,8 +323,6 @@ SELECT last_insert_rowid();
             CreatedAtUtc = now,
             UpdatedAtUtc = now
         });
-
-        return newId;
     }
 
     public async Task<int> UpdateLotAsync(

@@ -91,7 +91,7 @@ ORDER BY
 VALUES (@Ad, @Tur, @FavoriMi, @Telefon, @Eposta, @Adres, @Notlar, @OlusturmaTarihi);
 SELECT last_insert_rowid();";
 
-        var newId = await con.ExecuteScalarAsync<long>(sql, new
+        return await con.ExecuteScalarAsync<long>(sql, new
         {
             Ad = ad,
             Tur = tur,
@@ -102,8 +102,6 @@ SELECT last_insert_rowid();";
             Notlar = notlar,
             OlusturmaTarihi = DateTime.UtcNow.ToString("O")
         });
-
-        return newId;
     }
 
     public async Task<int> UpdateAsync(long id, string ad, string tur, bool favoriMi, string? telefon, string? eposta, string? adres, string? notlar)

@@ -108,8 +108,7 @@ public partial class App : Application
         }
         else
         {
-            var lifetime = ApplicationLifetime;
-            if (lifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 await _backupService.PerformStartupBackupIfEnabledAsync();
 

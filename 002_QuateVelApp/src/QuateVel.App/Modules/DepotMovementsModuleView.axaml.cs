@@ -32,8 +32,7 @@ public partial class DepotMovementsModuleView : UserControl
     {
         try
         {
-            var rows = MovementsListBox.ItemsSource;
-            var data = rows?.Cast<DepotMovementRow>().ToList() ?? [];
+            var data = MovementsListBox.ItemsSource?.Cast<DepotMovementRow>().ToList() ?? [];
             var columns = new[]
             {
                 new ExcelExportColumn<DepotMovementRow>("Parti", x => x.PartiNo),
@@ -67,8 +66,7 @@ public partial class DepotMovementsModuleView : UserControl
     {
         try
         {
-            var rows = MovementsListBox.ItemsSource;
-            var data = rows?.Cast<DepotMovementRow>().ToList() ?? [];
+            var data = MovementsListBox.ItemsSource?.Cast<DepotMovementRow>().ToList() ?? [];
             var columns = new[]
             {
                 new ExcelExportColumn<DepotMovementRow>("Parti", x => x.PartiNo),

@@ -177,7 +177,7 @@ public partial class DepotsModuleView : UserControl
     {
         try
         {
-            var rows = (DepotsListBox.ItemsSource as System.Collections.IEnumerable)?.Cast<DepotRow>().ToList()
+            var rows = DepotsListBox.ItemsSource?.Cast<DepotRow>().ToList()
                 ?? new List<DepotRow>();
             if (await ExcelExportService.ExportAsync(this,
                 $"depolar-{DateTime.Now:yyyyMMdd-HHmmss}.xlsx",
@@ -211,7 +211,7 @@ public partial class DepotsModuleView : UserControl
     {
         try
         {
-            var rows = (DepotsListBox.ItemsSource as System.Collections.IEnumerable)?.Cast<DepotRow>().ToList()
+            var rows = DepotsListBox.ItemsSource?.Cast<DepotRow>().ToList()
                 ?? new List<DepotRow>();
             if (await PdfExportService.ExportAsync(this,
                 $"depolar-{DateTime.Now:yyyyMMdd-HHmmss}.pdf",
@@ -246,7 +246,7 @@ public partial class DepotsModuleView : UserControl
     {
         try
         {
-            var rows = (DepotsListBox.ItemsSource as System.Collections.IEnumerable)?.Cast<DepotRow>().ToList()
+            var rows = DepotsListBox.ItemsSource?.Cast<DepotRow>().ToList()
                 ?? new List<DepotRow>();
             if (await PdfExportService.PrintAsync(this,
                 $"depolar-{DateTime.Now:yyyyMMdd-HHmmss}.pdf",

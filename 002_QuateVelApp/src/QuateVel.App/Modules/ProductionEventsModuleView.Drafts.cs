@@ -33,8 +33,7 @@ public partial class ProductionEventsModuleView : UserControl
             BiologicalProductBox.SelectedIndex = _biologicalProductOptions.Count > 0 ? 0 : -1;
         }
 
-        long? fieldSelectedProductId = (BiologicalProductBox.SelectedItem as BiologicalAgentProductLookupRow)?.Id;
-        await LoadBiologicalLotsAsync(fieldSelectedProductId, selectedLotId);
+        await LoadBiologicalLotsAsync((BiologicalProductBox.SelectedItem as BiologicalAgentProductLookupRow)?.Id, selectedLotId);
     }
 
     private async void BiologicalProductBox_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)

@@ -99,7 +99,6 @@ public partial class ProductionEventsModuleView : UserControl
         }
         else
         {
-            var quarantineDaysSelected = TryParseNonNegativeInt(ChemicalQuarantineDaysBox.Text);
             ChemicalQuarantineDaysBox.Classes.Set("input-error", false);
 
             int? quarantineDays = TryParseNonNegativeInt(QuarantineDurationBox.Text);
@@ -132,8 +131,7 @@ public partial class ProductionEventsModuleView : UserControl
         }
 
         var prefix = lot.SaklamaDurumu == "Kritik" ? "Dikkat: " : string.Empty;
-        var text = $"{prefix}{lot.SaklamaDurumu} | Kalan: {lot.KalanGun} gün | Stok: {DisplayFormatter.NumberText(lot.Miktar, 2)} {lot.Birim}";
-        BiologicalLotStatusBox.Text = text;
+        BiologicalLotStatusBox.Text = $"{prefix}{lot.SaklamaDurumu} | Kalan: {lot.KalanGun} gün | Stok: {DisplayFormatter.NumberText(lot.Miktar, 2)} {lot.Birim}";
     }
 
     private async Task UpdateConsumableStockLotStatusAsync()

@@ -162,7 +162,7 @@ public partial class ProductionEventsModuleView : UserControl
                 return;
             }
 
-            var productionEventSaveResult = _editingId is null
+            var savedEventId = _editingId is null
                 ? await SaveProductionEventWithMovementAsync(
                     null,
                     batch,
@@ -197,7 +197,6 @@ public partial class ProductionEventsModuleView : UserControl
                     currency,
                     locationDescription,
                     specialData);
-            var savedEventId = productionEventSaveResult;
             string? operationalWarning = null;
 
             try
