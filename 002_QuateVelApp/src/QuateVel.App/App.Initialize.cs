@@ -10,7 +10,7 @@ public partial class App : Application
     public override void Initialize()
     {
         QuateVel.Core.Defaults.CultureService.ApplyGlobalCulture();
-        ru(null, this);
+        PopulateResourcesAndStyles(null, this);
 
         this.Resources["AgroSandBrush"] = new SolidColorBrush(Color.Parse("#FFD8C09A"));
         this.Resources["AgroCreamBrush"] = new SolidColorBrush(Color.Parse("#FFFFF0D8"));

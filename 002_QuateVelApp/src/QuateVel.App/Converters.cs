@@ -103,7 +103,7 @@ public sealed class BooleanYesNoConverter : IValueConverter
 
 public sealed class BiologicalAgentStatusBrushConverter : IValueConverter
 {
-    private static readonly Dictionary<BiologicalAgentType, IBrush> VolumeBrushes = new()
+    private static readonly Dictionary<BiologicalAgentType, IBrush> TypeBrushes = new()
     {
         [BiologicalAgentType.Predator] = new SolidColorBrush(Color.Parse("#FF2E9C84")),
         [BiologicalAgentType.Parasitoid] = new SolidColorBrush(Color.Parse("#FF3C73B8")),
@@ -123,7 +123,7 @@ public sealed class BiologicalAgentStatusBrushConverter : IValueConverter
     {
         return value switch
         {
-            BiologicalAgentType type when VolumeBrushes.TryGetValue(type, out var volumeBrush) => volumeBrush,
+            BiologicalAgentType type when TypeBrushes.TryGetValue(type, out var typeBrush) => typeBrush,
             BiologicalAgentStatus.Active => ActiveBrush,
             BiologicalAgentStatus.LowStock => LowStockBrush,
             BiologicalAgentStatus.Check => CheckBrush,

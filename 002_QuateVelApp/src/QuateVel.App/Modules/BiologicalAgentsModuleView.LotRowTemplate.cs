@@ -10,9 +10,9 @@ namespace QuateVel.App.Modules
 {
     partial class BiologicalAgentsModuleView
     {
-        private class XamlClosure_4
+        private class LotRowTemplate
         {
-            public static object Build_1(IServiceProvider provider)
+            public static object BuildLotRow(IServiceProvider provider)
             {
                 var row = new Border
                 {

@@ -90,8 +90,8 @@ public partial class BiologicalAgentsModuleView : UserControl
                 continue;
             }
 
-            var areaText = string.Join(" ", table.Columns.Cast<DataColumn>().Select(x => Convert.ToString(row[x]) ?? ""));
-            if (!AppDatabase.BiologicalAging.MatchesSearch(areaText, keyword))
+            var rowText = string.Join(" ", table.Columns.Cast<DataColumn>().Select(x => Convert.ToString(row[x]) ?? ""));
+            if (!AppDatabase.BiologicalAging.MatchesSearch(rowText, keyword))
             {
                 continue;
             }

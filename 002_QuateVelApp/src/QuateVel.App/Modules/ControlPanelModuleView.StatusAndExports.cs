@@ -304,13 +304,13 @@ public partial class ControlPanelModuleView : UserControl
 		{
 			return null;
 		}
-		ControlPanelCostByTypeRow? controlPanelCostByTypeRow = _costByTypeRows
+		ControlPanelCostByTypeRow? highestCostRow = _costByTypeRows
 			.OrderByDescending((ControlPanelCostByTypeRow x) => x.TotalCost)
 			.ThenBy((ControlPanelCostByTypeRow x) => x.EventType, StringComparer.Ordinal)
 			.FirstOrDefault();
 		List<PeriodicValueRecord> records = (from x in _costByTypeRows
 			select new PeriodicValueRecord(DateTime.Today, x.TotalCost, DisplayEventType(x.EventType), DisplayEventType(x.EventType) + " | " + FormatMoney(x.TotalCost, "TL"))).ToList();
-		ComparisonGroupSummary? highestGroup = ((controlPanelCostByTypeRow == null) ? null : new ComparisonGroupSummary(DisplayEventType(controlPanelCostByTypeRow.EventType), 1, Math.Round(controlPanelCostByTypeRow.TotalCost, 2)));
+		ComparisonGroupSummary? highestGroup = ((highestCostRow == null) ? null : new ComparisonGroupSummary(DisplayEventType(highestCostRow.EventType), 1, Math.Round(highestCostRow.TotalCost, 2)));
 		StatisticalComparisonResult result = new StatisticalComparisonResult(_costComparison.CurrentPeriodLabel, _costComparison.PreviousPeriodLabel, BuildMetric(_costComparison.CurrentTotalCost, _costComparison.PreviousTotalCost), BuildMetric(records.Count, 0.0), BuildMetric((records.Count == 0) ? 0.0 : (_costComparison.CurrentTotalCost / records.Count), 0.0), highestGroup, (from x in records
 			orderby x.Deger ?? 0.0 descending
 			select new ComparisonValueSummary(x.KayitEtiketi ?? x.Grup ?? "-", x.Deger ?? 0.0)).FirstOrDefault(), (from x in records
@@ -322,7 +322,7 @@ public partial class ControlPanelModuleView : UserControl
 	private static ComparisonMetric BuildMetric(double current, double previous)
 	{
 		double difference = current - previous;
-		double num = ((previous == 0.0) ? ((current == 0.0) ? 0.0 : 100.0) : (difference / previous * 100.0));
-		return new ComparisonMetric(Math.Round(current, 2), Math.Round(previous, 2), Math.Round(difference, 2), Math.Round(num, 2));
+		double changePercent = ((previous == 0.0) ? ((current == 0.0) ? 0.0 : 100.0) : (difference / previous * 100.0));
+		return new ComparisonMetric(Math.Round(current, 2), Math.Round(previous, 2), Math.Round(difference, 2), Math.Round(changePercent, 2));
 	}
 }

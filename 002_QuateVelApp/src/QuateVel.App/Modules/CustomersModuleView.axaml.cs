@@ -291,11 +291,11 @@ public partial class CustomersModuleView : UserControl
     {
         var existingRows = await _repo.GetAllAsync(activeOnly: false);
         var normalized = TurkishTextNormalizer.NormalizeCompanyName(companyName);
-        var exists = existingRows.FirstOrDefault(x =>
+        var duplicate = existingRows.FirstOrDefault(x =>
             x.Id != _editingId &&
             TurkishTextNormalizer.NormalizeCompanyName(x.FirmaAdi) == normalized);
 
-        if (exists is null)
+        if (duplicate is null)
         {
             _duplicateWarningCount = 0;
             DuplicateOverrideBox.IsVisible = false;

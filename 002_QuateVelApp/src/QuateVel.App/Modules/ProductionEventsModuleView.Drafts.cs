@@ -23,7 +23,7 @@ public partial class ProductionEventsModuleView : UserControl
         string ControlPeriod,
         string? Notes);
 
-    private async Task LoadFormulaProductsAsync(long? selectedProductId = null, long? selectedLotId = null)
+    private async Task LoadBiologicalProductsAsync(long? selectedProductId = null, long? selectedLotId = null)
     {
         _biologicalProductOptions = await _biologicalAgentsRepository.GetProductLookupAsync(activeOnly: false);
         BiologicalProductBox.ItemsSource = _biologicalProductOptions.ToList();

@@ -129,7 +129,7 @@ public partial class ProductionEventsModuleView : UserControl
                 }
             }
 
-            var unitCost = ParseNonNegativeCost(CostBox.Text);
+            var cost = ParseNonNegativeCost(CostBox.Text);
             var specialData = BuildSpecialData(
                 eventType,
                 batch,
@@ -176,7 +176,7 @@ public partial class ProductionEventsModuleView : UserControl
                     priority,
                     amount,
                     unit,
-                    unitCost,
+                    cost,
                     currency,
                     locationDescription,
                     specialData)
@@ -193,7 +193,7 @@ public partial class ProductionEventsModuleView : UserControl
                     priority,
                     amount,
                     unit,
-                    unitCost,
+                    cost,
                     currency,
                     locationDescription,
                     specialData);

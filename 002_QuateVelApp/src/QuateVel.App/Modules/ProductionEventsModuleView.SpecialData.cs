@@ -248,7 +248,7 @@ public partial class ProductionEventsModuleView : UserControl
                 AddDetail(details, "HedefZararli", targetValue);
                 AddDetail(details, "KontrolPeriyodu", controlPeriodValue);
 
-                var biologicalEvolutionNote = BuildNotes(
+                var biologicalNotes = BuildNotes(
                     description,
                     ("Uygulama Türü", "Biyolojik Mücadele"),
                     ("Biyolojik Ajan", selectedBiologicalProduct.DisplayName),
@@ -265,7 +265,7 @@ public partial class ProductionEventsModuleView : UserControl
                     Unit: unit,
                     QuarantineDays: null,
                     SafeHarvestDate: null,
-                    Notes: biologicalEvolutionNote,
+                    Notes: biologicalNotes,
                     OverrideDate: null);
 
                 biologicalUsage = new BiologicalUsageDraft(
@@ -276,7 +276,7 @@ public partial class ProductionEventsModuleView : UserControl
                     Unit: unit,
                     ApplicationDate: eventDate.ToString("dd.MM.yyyy", CultureInfo.GetCultureInfo("tr-TR")),
                     ControlPeriod: controlPeriodValue,
-                    Notes: biologicalEvolutionNote);
+                    Notes: biologicalNotes);
                 break;
             }
 
@@ -291,7 +291,7 @@ public partial class ProductionEventsModuleView : UserControl
                 var controlPeriodValue = NullIfWhiteSpace(BiotechnicalControlPeriodBox.Text);
                 var targetValue = NullIfWhiteSpace(BiotechnicalTargetBox.Text);
                 var parsedSetupDate = ParseDate(setupDateValue);
-                var evolutionEventDate = parsedSetupDate ?? eventDate;
+                var setupOrEventDate = parsedSetupDate ?? eventDate;
                 var trapTypeDisplay = DisplayTrapType(trapTypeValue);
 
                 AddDetail(details, "TuzakTuru", trapTypeValue);
@@ -317,7 +317,7 @@ public partial class ProductionEventsModuleView : UserControl
                         ("Kurulum Tarihi", setupDateValue),
                         ("Kontrol Periyodu", controlPeriodValue),
                         ("Hedef Zararlı", targetValue)),
-                    OverrideDate: evolutionEventDate);
+                    OverrideDate: setupOrEventDate);
                 break;
             }
 

@@ -14,7 +14,7 @@ public partial class ProductionEventsModuleView
         await LoadEventTypePreferencesAsync();
         await LoadBatchesAsync();
         await LoadAreasAsync();
-        await LoadFormulaProductsAsync();
+        await LoadBiologicalProductsAsync();
         await LoadConsumableStockItemsAsync((EventTypeBox.SelectedItem as OptionItem)?.Value);
         await LoadNutrientStockItemsAsync((EventTypeBox.SelectedItem as OptionItem)?.Value);
         await ReloadAsync();
