@@ -1,4 +1,5 @@
 using System.Globalization;
+using QuateVel.Core.Defaults;
 
 namespace QuateVel.App.Services;
 
@@ -50,7 +51,7 @@ public static class DisplayFormatter
             : string.Empty;
     }
 
-    public static string NumberText(object? value, int decimals = 2)
+    public static string NumberText(object? value, int decimals = NumberPrecision.DecimalDigits)
     {
         var number = ParseDecimal(value);
         if (number is null)
@@ -66,7 +67,7 @@ public static class DisplayFormatter
         return number.Value.ToString($"N{decimals}", TrCulture);
     }
 
-    public static string CurrencyText(object? value, int decimals = 2)
+    public static string CurrencyText(object? value, int decimals = NumberPrecision.DecimalDigits)
     {
         var number = ParseDecimal(value);
         return number is null ? string.Empty : number.Value.ToString($"N{decimals}", TrCulture);
@@ -86,7 +87,7 @@ public static class DisplayFormatter
         };
     }
 
-    public static string InputNumber(double? value, int decimals = 2)
+    public static string InputNumber(double? value, int decimals = NumberPrecision.DecimalDigits)
     {
         if (value is null)
         {

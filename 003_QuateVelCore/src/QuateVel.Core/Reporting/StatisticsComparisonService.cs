@@ -1,4 +1,5 @@
 using System.Globalization;
+using QuateVel.Core.Defaults;
 
 namespace QuateVel.Core.Reporting;
 
@@ -104,10 +105,10 @@ public sealed class StatisticsComparisonService
             : (difference / previous) * 100;
 
         return new ComparisonMetric(
-            Math.Round(current, 2),
-            Math.Round(previous, 2),
-            Math.Round(difference, 2),
-            Math.Round(changePercent, 2));
+            Math.Round(current, NumberPrecision.DecimalDigits),
+            Math.Round(previous, NumberPrecision.DecimalDigits),
+            Math.Round(difference, NumberPrecision.DecimalDigits),
+            Math.Round(changePercent, NumberPrecision.DecimalDigits));
     }
 
     private static ComparisonGroupSummary? BuildTopGroup(IEnumerable<PeriodicValueRecord> items, bool orderByValue)
@@ -118,7 +119,7 @@ public sealed class StatisticsComparisonService
             .Select(group => new ComparisonGroupSummary(
                 group.Key,
                 group.Count(),
-                Math.Round(group.Sum(x => x.Deger ?? 0), 2)));
+                Math.Round(group.Sum(x => x.Deger ?? 0), NumberPrecision.DecimalDigits)));
 
         return orderByValue
             ? groups
