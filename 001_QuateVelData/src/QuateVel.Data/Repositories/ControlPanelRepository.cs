@@ -62,7 +62,9 @@ WHERE AktifMi = 1
     }
 
     public async Task<int> GetCriticalStockCountAsync()
-        => (await _stockItemsRepository.GetLotsWithItemAndDepotAsync()).Count(x => x.Active == 1 && x.CurrentQuantity <= 5);
+        => (await _stockItemsRepository.GetLotsWithItemAndDepotAsync()).Count(IsCriticalLot);
+
+    private static bool IsCriticalLot(StockLotManagementRow lot) => lot.Active == 1 && lot.CurrentQuantity <= 5;
 
     public async Task<ControlPanelBackupStatusRow?> GetBackupStatusAsync()
     {
@@ -141,7 +143,7 @@ FROM ProductionPlanItems;");
     {
         var rows = await _stockItemsRepository.GetLotsWithItemAndDepotAsync();
         return rows
-            .Where(x => x.Active == 1 && x.CurrentQuantity <= 5)
+            .Where(IsCriticalLot)
             .OrderBy(x => x.CurrentQuantity)
             .ThenBy(x => x.StockItemName)
             .Take(8)
