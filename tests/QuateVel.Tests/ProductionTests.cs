@@ -268,6 +268,11 @@ public class ProductionTests
         Assert.Equal(ev.Id, con.ExecuteScalar<long>("SELECT RelatedOperationId FROM ProductionPlanEvents"));
         var linked = Assert.Single(Items<ProductionPlanEventRow>(view.FindControl<ListBox>("PlanEventsListBox")!));
         Assert.Equal("Ekim", linked.EventTypeLabel);
+
+        view.FindControl<TextBox>("PlannedSowingDateBox")!.Text = Day(-3);
+        Assert.StartsWith("Plan kalemi kaydedildi.", await ClickAsync(view, host, "Plan Kalemi Güncelle"));
+        Assert.Equal("Üretim olayı oluşturuldu ve plan kalemine bağlandı.", await ClickAsync(view, host, "Üretim Olayı Oluştur"));
+        Assert.Equal(("Hasat", Day(40)), con.QuerySingle<(string, string)>("SELECT OlayTuru, Tarih FROM UretimOlaylari WHERE Id > @Id", new { ev.Id }));
         host.Close();
     }
 }

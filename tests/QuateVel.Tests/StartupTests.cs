@@ -6,6 +6,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data.Converters;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Styling;
 using Dapper;
 using Microsoft.Data.Sqlite;
@@ -209,11 +210,11 @@ public class StartupTests
         {
             var app = Application.Current!;
             var toggle = Find<Button>(main, "ThemeToggleButton");
-            var seen = new List<(ThemeVariant?, string?, object?)>();
+            var seen = new List<(ThemeVariant?, string?, object?, IBrush?)>();
             for (var i = 0; i < 5; i++)
             {
                 app.TryGetResource("PrimaryBrush", app.ActualThemeVariant, out var brush);
-                seen.Add((app.RequestedThemeVariant, Find<TextBlock>(main, "ThemeToggleText").Text, brush));
+                seen.Add((app.RequestedThemeVariant, Find<TextBlock>(main, "ThemeToggleText").Text, brush, main.Background));
                 TestUi.Click(toggle);
             }
 
@@ -222,6 +223,7 @@ public class StartupTests
                 seen.Select(s => s.Item1));
             Assert.Equal(new[] { "Kahverengi Tema", "Amber Tema", "Açık Tema", "Zümrüt Tema", "Kahverengi Tema" }, seen.Select(s => s.Item2));
             Assert.Equal(4, seen.Take(4).Select(s => s.Item3?.ToString()).Distinct().Count());
+            Assert.DoesNotContain(seen, s => s.Item4 is null or GradientBrush { GradientStops.Count: 0 });
         }
         finally
         {

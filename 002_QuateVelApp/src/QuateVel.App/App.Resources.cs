@@ -26,7 +26,12 @@ namespace QuateVel.App
             lightTheme.AddDeferred("AppBackgroundBrush", _ => new LinearGradientBrush
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
-                EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative)
+                EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
+                GradientStops =
+                {
+                    new GradientStop(Color.FromUInt32(4294177779u), 0),
+                    new GradientStop(Color.FromUInt32(4293911788u), 1)
+                }
             });
             lightTheme.AddDeferred("TopBarBrush", _ => new ImmutableSolidColorBrush(4282462764u));
             lightTheme.AddDeferred("TopBarOverlayBrush", _ => new RadialGradientBrush

@@ -98,7 +98,7 @@ public partial class BiologicalAgentsModuleView : UserControl
 
             var target = status switch
             {
-                var x when string.Equals(x, AppDatabase.BiologicalAging.Expired, StringComparison.OrdinalIgnoreCase) || string.Equals(x, AppDatabase.BiologicalAging.Used, StringComparison.OrdinalIgnoreCase) => removed,
+                var x when statusFilter == "-" && (string.Equals(x, AppDatabase.BiologicalAging.Expired, StringComparison.OrdinalIgnoreCase) || string.Equals(x, AppDatabase.BiologicalAging.Used, StringComparison.OrdinalIgnoreCase)) => removed,
                 _ => _lotTable
             };
 

@@ -248,19 +248,19 @@ public partial class ProductionPlanningModuleView : UserControl
         var harvest = ParseDate(item.PlannedHarvestDate);
         var shipment = ParseDate(item.PlannedShipmentDate);
 
-        if (sowing != null)
+        if (sowing >= today)
             return ("Sowing", "Ekim", sowing.Value);
 
-        if (germination != null)
+        if (germination >= today)
             return ("GerminationCheck", "CimlenmeKontrolu", germination.Value);
 
-        if (transplant != null)
+        if (transplant >= today)
             return ("Transplanting", "Sasirtma", transplant.Value);
 
-        if (harvest != null)
+        if (harvest >= today)
             return ("Harvest", "Hasat", harvest.Value);
 
-        if (shipment != null)
+        if (shipment >= today)
             return ("Shipment", "Sevkiyat", shipment.Value);
 
         return ("Delay", "Gozlem", today);
